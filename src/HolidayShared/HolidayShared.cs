@@ -1,0 +1,47 @@
+namespace HolidayShared
+{
+    /// <summary>
+    /// Explicit values keep each member's number fixed.
+    /// </summary>
+    internal enum ChristmasMode
+    {
+        Auto = 0,
+        On = 1,
+        Off = 2
+    }
+}
+namespace Tidewater
+{
+    internal struct TideDay
+    {
+        public int Day;
+        public float HighMinute;
+        public float Range;
+        public bool King;
+        public bool Valid;
+    }
+}
+namespace Tidewater.Dredger
+{
+    internal enum Leash : byte
+    {
+        Buried = 0,
+        Free = 1,
+        Homing = 2,
+        Stranded = 3
+    }
+
+    /// <summary>
+    /// Implicit values run 0 to 6 in order, so inserting a member renumbers those after it.
+    /// </summary>
+    internal enum NoiseKind : byte
+    {
+        Other,
+        Footstep,
+        Voice,
+        Stroke,
+        SplashIn,
+        ItemSplash,
+        Regulator
+    }
+}
