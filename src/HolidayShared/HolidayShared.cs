@@ -10,17 +10,6 @@ namespace HolidayShared
         Off = 2
     }
 }
-namespace Tidewater
-{
-    internal struct TideDay
-    {
-        public int Day;
-        public float HighMinute;
-        public float Range;
-        public bool King;
-        public bool Valid;
-    }
-}
 namespace Tidewater.Dredger
 {
     internal enum Leash : byte

@@ -10,7 +10,7 @@ namespace Tidewater
 {
     /// <summary>A grid of the ground under the bay and the deep channel that runs from the
     /// culvert fire exit out to the sea, built once a few seconds after the round is up.</summary>
-    internal class Channel : MonoBehaviour
+    internal partial class Channel : MonoBehaviour
     {
         public static Channel Current;
         public static bool Built;
@@ -318,12 +318,6 @@ namespace Tidewater
         public static bool InWindow()
         {
             return Tide.Today.Valid && Tide.HeightNow() >= WindowHeight;
-        }
-
-        public static void Window(TideDay t, out float from, out float to)
-        {
-            from = Tide.Crossing(t, WindowHeight, true, 360f, 1440f);
-            to = Tide.Crossing(t, WindowHeight, false, 360f, 1440f);
         }
 
         public static Vector3 RandomPoint(System.Random rnd)

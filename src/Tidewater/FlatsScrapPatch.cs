@@ -171,6 +171,8 @@ internal static class Floaters
             f.Surfaced = Mathf.Abs(f.Pos.y - target) < 0.3f;
 
             if (f.Surfaced && Plugin.ItemsDrift.Value) Drift(f, g.isInFactory, slope, dt, mask, surface);
+            // Drawn into a Dredger's mouth, it is spat out and settles there.
+            if (Dredger.DredgerAI.PullItem(ref f.Pos, g.isInFactory, dt, out var spat)) { f.Pos = spat; (sunk ??= new()).Add(kv.Key); continue; }
 
             Apply(g, f.Pos);
         }

@@ -171,11 +171,11 @@ internal static class MenuHooks
         if (t == null || !Tide.Today.Valid) return -1;
         var now = Tide.MinuteOf(t.normalizedTimeOfDay, t.numberOfHours);
         var high0 = Tide.Today.HighMinute;
-        // Highs repeat every 780 minutes and lows fall halfway between them. With high0 = 600, the
-        // lows are 210, 990 and 1770.
+        // One high water a day (Tide.HeightAtMinute); low water is reached half a period either
+        // side of it. With high0 = 600, the lows are 210 and 990 (1770 is past the day).
         const float half = 390f;
         var marks = high
-            ? new[] { high0 - 780f, high0, high0 + 780f }
+            ? new[] { high0 }
             : new[] { high0 - half, high0 + half, high0 + 780f + half };
         foreach (var m in marks)
         {

@@ -12,7 +12,7 @@ namespace Tidewater;
 
 // Named messages: the day (host to clients on request and on each broadcast), batched floater
 // positions (host to clients, at most 40 per message), settled floaters and low-water sites.
-internal static class Net
+internal static partial class Net
 {
     const string MsgRequest = "zenlebex.tidewater.req";
     const string MsgDay = "zenlebex.tidewater.day";
@@ -20,7 +20,6 @@ internal static class Net
     const string MsgSettle = "zenlebex.tidewater.settle";
     const string MsgFlats = "zenlebex.tidewater.flats";
 
-    static bool _registered;
     static NetworkManager _nm;
     static float _hostOffset;       // the host's sea-level offset, as last received
     static bool _haveHostOffset;
@@ -63,6 +62,8 @@ internal static class Net
             mm.RegisterNamedMessageHandler(MsgFloats, OnFloats);
             mm.RegisterNamedMessageHandler(MsgSettle, OnSettle);
             mm.RegisterNamedMessageHandler(MsgFlats, OnFlats);
+            mm.RegisterNamedMessageHandler(MsgEel, (sender, r) => { if (Eel.Current != null) Eel.Current.Read(r); });
+            mm.RegisterNamedMessageHandler(MsgBite, (sender, r) => Eel.OnBitten());
         }
         TankNet.Register(mm, nm.IsServer);
         DredgerNet.Register(mm, nm.IsServer);
@@ -154,26 +155,6 @@ internal static class Net
             if (id != NetworkManager.ServerClientId) yield return id;
     }
 
-    public static void SendFloats(List<(ulong id, Vector3 pos)> all)
-    {
-        // Batches of 40 keep each message at 4 + 40·20 = 804 bytes, under the writer's 1200-byte
-        // cap. For example, 95 floaters make 40, 40 and 15 per client.
-        for (var at = 0; at < all.Count; at += 40)
-        {
-            var n = Math.Min(40, all.Count - at);
-            foreach (var to in Clients())
-                Send(MsgFloats, to, w =>
-                {
-                    w.WriteValueSafe(n);
-                    for (var i = at; i < at + n; i++)
-                    {
-                        w.WriteValueSafe(all[i].id);
-                        w.WriteValueSafe(all[i].pos);
-                    }
-                }, NetworkDelivery.UnreliableSequenced);
-        }
-    }
-
     public static void SendSettle(ulong id, Vector3 pos)
     {
         foreach (var to in Clients())
@@ -237,16 +218,5 @@ internal static class Net
         r.ReadValueSafe(out ulong id);
         r.ReadValueSafe(out Vector3 pos);
         Floaters.OnSettle(id, pos);
-    }
-
-    internal static void Send(string name, ulong to, Action<FastBufferWriter> write, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
-    {
-        var nm = NetworkManager.Singleton;
-        if (nm == null || nm.CustomMessagingManager == null) return;
-        // Starts at 64 bytes and grows up to 1200. WriteValueSafe throws beyond that. `using`
-        // frees the Temp buffer after the send.
-        using var w = new FastBufferWriter(64, Allocator.Temp, 1200);
-        write?.Invoke(w);
-        nm.CustomMessagingManager.SendNamedMessage(name, to, w, delivery);
     }
 }

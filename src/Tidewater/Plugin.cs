@@ -33,6 +33,14 @@ namespace Tidewater
         internal static ConfigEntry<float> TankSeconds, TankRefillSeconds;
         internal static ConfigEntry<Vector3> TankWornPosition, TankWornRotation;
 
+        internal static ConfigEntry<int> DredgerHP, DredgerBite;
+        internal static ConfigEntry<float> DredgerBreathCost, DredgerInsideChance;
+        internal static ConfigEntry<bool> DredgerInside, DredgerSea, DredgerKillable, DredgerHearsTanks, Snowfall;
+        /// <summary>The Christmas layer; its word travels in the day message.</summary>
+        internal static HolidayShared.Holiday Xmas;
+        /// <summary>The folder that holds Tidewater.dll.</summary>
+        internal static string Folder;
+
         private void Awake()
         {
             Log = Logger;
@@ -70,8 +78,22 @@ namespace Tidewater
             TankWornRotation = Config.Bind("Air tank", "Worn rotation", TankFit.Rotation,
                 "Rotation of the tank from the chest bone (spine.003), Euler degrees.");
 
+            DredgerInside = Config.Bind("Dredger", "DredgerInside", true, "A Dredger in a culvert silt trap inside on some days (host).");
+            DredgerInsideChance = Config.Bind("Dredger", "DredgerInsideChance", 0.35f, "Chance of the culvert Dredger on a day, 0 to 1 (host).");
+            DredgerSea = Config.Bind("Dredger", "DredgerSea", true, "A Dredger in the deep channel every day, in place of the eel (host).");
+            DredgerKillable = Config.Bind("Dredger", "DredgerKillable", true, "The Dredger can be killed (host).");
+            DredgerHearsTanks = Config.Bind("Dredger", "DredgerHearsTanks", true, "The Dredger hears an air tank's regulator within 8 m (host).");
+            DredgerBite = Config.Bind("Dredger", "DredgerBite", 30, "Damage of one Dredger bite (host).");
+            DredgerBreathCost = Config.Bind("Dredger", "DredgerBreathCost", 3f, "Seconds of breath one Dredger bite costs (host).");
+            DredgerHP = Config.Bind("Dredger", "DredgerHP", 6, "Dredger health; a shovel hit does 1 (host).");
+            Snowfall = Config.Bind("Holiday", "Snowfall", true, "Light snow round you outdoors on Tidewater while Christmas is on (each player).");
+            Xmas = new HolidayShared.Holiday(Config, Logger, "Tidewater", Net.Broadcast);
+            Folder = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+
             TankRegistry.Load();
             TankRegistry.RegisterSlot();
+            Dredger.DredgerPrefab.Load();
+            if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid)) MenuHooks.Register();
 
             // PatchAll runs after every config entry is bound, so no patch reads an entry that is
             // still null.
@@ -113,6 +135,8 @@ namespace Tidewater
             next = Time.unscaledTime + 0.5f;
             Net.Tick();
             TideClock.Tick();
+            Xmas.Tick();
+            Dredger.DredgerSpawn.Tick();
             // Only the host picks. Clients receive their tide through OnDay.
             if (!Net.IsHost) return;
 

@@ -211,6 +211,7 @@ namespace Tidewater
                     {
                         DropSplashes++;
                         Splash(new Vector3(p.x, sy, p.z), Size(g, tr), hard: false);
+                        Dredger.DredgerNoise.ItemSplash(new Vector3(p.x, sy, p.z), g.itemProperties.weight, g.isInFactory);
                     }
                     // No speed can be measured on first sight, so the drop test waits until the
                     // next frame.
@@ -224,7 +225,8 @@ namespace Tidewater
                 // Only a crossing of the surface going down at more than 1.5 per second splashes;
                 // faster than 7 per second gives the full-size, hard splash.
                 if (tr.y >= sy && p.y < sy && vy < -1.5f)      // the dropped-object splash
-                { DropSplashes++; Splash(new Vector3(p.x, sy, p.z), Size(g, tr), hard: vy < -7f); }
+                { DropSplashes++; Splash(new Vector3(p.x, sy, p.z), Size(g, tr), hard: vy < -7f);
+                  Dredger.DredgerNoise.ItemSplash(new Vector3(p.x, sy, p.z), g.itemProperties.weight, g.isInFactory); }
 
                 // A floating item pops once on surfacing, then leaves an occasional ring while it bobs.
                 bool floats = Floaters.IsFloating(g.NetworkObjectId);

@@ -20,7 +20,7 @@ namespace Tidewater
         // Lets tests pin the Jump state instead of reading the keyboard.
         internal static bool? TestHoldUp;
 
-        static bool UpHeld(PlayerControllerB p)
+        internal static bool UpHeld(PlayerControllerB p)
         {
             if (TestHoldUp.HasValue) return TestHoldUp.Value;
             // No input while typing, in a menu or at the terminal.

@@ -12,22 +12,8 @@ namespace Tidewater
     /// water, so the vanilla wading math, callbacks and ambience all run. The script dies with the
     /// scene, which is what puts it back to dry.
     /// </summary>
-    internal class Water : MonoBehaviour
+    internal partial class Water : MonoBehaviour
     {
-        public static Water Current;
-
-        /// <summary>World height of the outside water before the tide and the configured offset
-        /// are added</summary>
-        public const float Datum = -7f;
-
-        Transform outside, inside;
-        AudioSource outsideAudio;
-        float insideOffset;
-        bool haveInside;
-        float shown = float.NaN;
-        Vector3 headland;
-        static Material _surfaceMat;
-
         /// <summary>Our water's world height this frame; NaN when no campaign has loaded here</summary>
         public static float Shown => Current != null ? Current.shown : float.NaN;
         /// <summary>Outside water's world height this frame; NaN when no campaign loaded here</summary>
@@ -37,12 +23,6 @@ namespace Tidewater
         /// clone exists; NaN otherwise</summary>
         public static float InsideSurface =>
             Current != null && Current.inside != null ? Current.shown + Current.insideOffset : float.NaN;
-        /// <summary>Height of the interior water above the outside water; 0 until the interior
-        /// clone exists</summary>
-        public static float InsideOffset =>
-            Current != null && Current.haveInside ? Current.insideOffset : 0f;
-        /// <summary>Surface appropriate for the given player indoor/outdoor state.</summary>
-        public static float SurfaceFor(bool insideFactory) => insideFactory ? InsideSurface : OutsideSurface;
 
         /// <summary>World position of the main entrance; zero until the entrances have been found.</summary>
         public static Vector3 Headland => Current != null ? Current.headland : Vector3.zero;
@@ -99,14 +79,6 @@ namespace Tidewater
             Plugin.Log.LogInfo($"Tidewater: outside water on; scene setup {sw.Elapsed.TotalMilliseconds:F0} ms " +
                 $"(sea {tSea}, sounds {tSounds}, others {tOthers}, water and sea material {tRest})");
             return true;
-        }
-
-        static GameObject FloodSource()
-        {
-            var t = TimeOfDay.Instance;
-            // Index 4 of the weather effects array is taken as the flood object; a shorter or
-            // missing array yields null and TryCreate gives up.
-            return t != null && t.effects != null && t.effects.Length > 4 ? t.effects[4].effectObject : null;
         }
 
         /// <summary>Copies the vanilla flood object without its weather script, turns every trigger
@@ -320,36 +292,6 @@ namespace Tidewater
             inside.position = fireAt;
             haveInside = true;
             Plugin.Log.LogInfo($"Tidewater: interior water on; main entrance outside y {mainAt.y:F1}, inside y {fireAt.y:F1}");
-        }
-
-        void Update()
-        {
-            if (!haveInside) TryFindInside();
-
-            // tide height on top of the datum and the configured offset
-            float sea = Tide.HeightNow() + Datum + Plugin.SeaLevelOffset.Value;
-            shown = sea;
-            if (outside != null) outside.position = new Vector3(0, sea, 0);
-            // Interior water follows the tide by the same amount as the outside water, kept offset
-            // by the entrance height gap.
-            if (inside != null) inside.position = new Vector3(inside.position.x, sea + insideOffset, inside.position.z);
-
-            Floaters.Tick(Time.deltaTime);
-            Warnings.Tick();
-
-            // Ambience plays only when the local player is outdoors and no wall sits between
-            // their camera and a point above the water beside them
-            var me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-            if (outsideAudio == null || me == null || StartOfRound.Instance == null) return;
-            // Indoors the ambience is cut at once rather than faded out.
-            if (me.isInsideFactory) { outsideAudio.volume = 0f; return; }
-            var at = new Vector3(me.transform.position.x, sea + 3f, me.transform.position.z);
-            outsideAudio.transform.position = at;
-            bool blocked = Physics.Linecast(me.gameplayCamera.transform.position, at,
-                StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-            // Lerping at 0.5 per second eases the volume towards its target, so walls coming
-            // between the camera and the water fade it out instead of clipping it.
-            outsideAudio.volume = Mathf.Lerp(outsideAudio.volume, blocked ? 0f : 1f, 0.5f * Time.deltaTime);
         }
 
         void OnDestroy()

@@ -10,7 +10,7 @@ namespace Tidewater.AirTank;
 //
 // The held breath is pinned: while the head is under water and the worn tank still has
 // air, drowningTimer is held at 1 for the local player.
-internal static class TankAir
+internal static partial class TankAir
 {
     internal static PlayerControllerB Local =>
         GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
@@ -18,51 +18,10 @@ internal static class TankAir
     internal static bool Breathing;
     internal static bool HeadUnder;
     internal static TankItem Worn;
-
-    // The frame the face patch last ran, so the local update knows whether the flags are fresh.
-    internal static int Frame = -10;
-}
-
-[HarmonyPatch(typeof(PlayerControllerB), "SetFaceUnderwaterFilters")]
-internal static class TankFacePatch
-{
-    private static void Prefix(PlayerControllerB __instance)
-    {
-        if (__instance != TankAir.Local) return;
-        // The head counts as under only when the camera sits inside the underwater collider's
-        // bounds.
-        var head = !__instance.isPlayerDead && __instance.isUnderwater
-                   && __instance.underwaterCollider != null && __instance.gameplayCamera != null
-                   && __instance.underwaterCollider.bounds.Contains(__instance.gameplayCamera.transform.position);
-        var tank = TankItem.WornBy(__instance);
-        TankAir.HeadUnder = head;
-        TankAir.Worn = tank;
-        TankAir.Breathing = head && tank != null && tank.Air > 0f;
-        TankAir.Frame = Time.frameCount;
-        // Pinned both before and after the vanilla pass.
-        if (TankAir.Breathing && StartOfRound.Instance != null) StartOfRound.Instance.drowningTimer = 1f;
-    }
-
-    private static void Postfix(PlayerControllerB __instance)
-    {
-        if (!TankAir.Breathing || __instance != TankAir.Local || StartOfRound.Instance == null) return;
-        StartOfRound.Instance.drowningTimer = 1f;
-        StartOfRound.Instance.playedDrowningSFX = false;
-    }
-}
-
-// Mutes the vanilla underwater breathing while the tank is feeding.
-[HarmonyPatch(typeof(HUDManager), "UnderwaterScreenFilters")]
-internal static class TankHeldBreathPatch
-{
-    private static void Postfix(HUDManager __instance)
-    {
-        if (TankAir.Breathing && __instance.breathingUnderwaterAudio != null) __instance.breathingUnderwaterAudio.volume = 0f;
-    }
 }
 
 // Drains, refills and shows the worn tank for the local player.
-internal class TankLocal : MonoBehaviour
+internal partial class TankLocal : MonoBehaviour
 {
     private const float SyncEvery = 2f;
     private const float LowSeconds = 20f;
@@ -174,30 +133,11 @@ internal class TankLocal : MonoBehaviour
         tank.SyncBatteryServerRpc(Mathf.RoundToInt(value * 100f));
     }
 
-    // Local-only refill hiss, faded in and out.
-    private void Refill(bool on)
-    {
-        // The source is made only once a refill actually starts and a clip exists.
-        if (refillAudio == null && (!on || TankRegistry.Refill == null)) return;
-        if (refillAudio == null)
-        {
-            refillAudio = TankFx.Source(gameObject, "TankRefill");
-            refillAudio.clip = TankRegistry.Refill;
-            refillAudio.loop = true; refillAudio.volume = 0f;
-        }
-        var target = on ? 0.35f : 0f;
-        // Reaches 0.35 in about 0.23 s.
-        refillAudio.volume = Mathf.MoveTowards(refillAudio.volume, target, Time.deltaTime * 1.5f);
-        if (refillAudio.volume > 0f && !refillAudio.isPlaying) refillAudio.Play();
-        else if (refillAudio.volume <= 0f && refillAudio.isPlaying) refillAudio.Stop();
-    }
-
     private static void Hide() => TankGauge.Hide();
 }
 
 // Where the tank sits on the wearer.
-internal static class TankFit
+internal static partial class TankFit
 {
     internal static readonly Vector3 Position = new(0f, -0.10021f, -0.60894f);
-    internal static readonly Vector3 Rotation = new(4.308f, 0f, 0f);
 }

@@ -150,6 +150,7 @@ namespace Tidewater.AirTank
                 if (!b.exhaled && b.t >= ExhaleAt)
                 {
                     b.exhaled = true;
+                    if (isLocal) Dredger.DredgerNoise.Regulator(pc.playerGlobalHead.position, pc.isInsideFactory);
                     if (TankRegistry.Exhale != null)
                         b.audio.PlayOneShot(TankRegistry.Exhale, isLocal ? 0.4f : 0.9f);
                     if (b.bubbles != null)

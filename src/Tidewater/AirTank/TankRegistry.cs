@@ -16,7 +16,7 @@ using UnityEngine;
 namespace Tidewater.AirTank
 {
     // The diving tank. It lives in its own ReservedItemSlot and, holstered, is worn on the back.
-    internal static class TankRegistry
+    internal static partial class TankRegistry
     {
         internal const string ItemName = "Air tank";
         internal const string SlotName = "airtank";
@@ -97,22 +97,6 @@ namespace Tidewater.AirTank
             // Manifest names carry the namespace prefix, e.g. "airtank_icon.png" is looked up as
             // "Tidewater.AirTank.airtank_icon.png".
             return Assembly.GetExecutingAssembly().GetManifestResourceStream("Tidewater.AirTank." + name);
-        }
-
-        // -- slot -----------------------------------------------------------------
-
-        // The slot asks for the item by NAME, so the entry can be added before the prefab is built.
-        internal static void RegisterSlot()
-        {
-            Slot = ReservedItemSlotData.CreateReservedItemSlotData(SlotName, Plugin.TankSlotPriority.Value);
-            // The entry is matched by ItemName, which must equal the itemName given to the built
-            // Item.
-            Slot.AddItemToReservedItemSlot(
-                new ReservedItemData(ItemName, PlayerBone.Back,
-                    Plugin.TankWornPosition.Value, Plugin.TankWornRotation.Value));
-
-            Plugin.Log.LogInfo("Tidewater: air tank slot \"" + Slot.slotName + "\" registered (priority "
-                + Slot.slotPriority + ").");
         }
 
         // -- prefab ---------------------------------------------------------------
@@ -286,24 +270,6 @@ namespace Tidewater.AirTank
 
         // -- shop -----------------------------------------------------------------
 
-        private static void RegisterShop()
-        {
-            if (_shop)
-                return;
-
-            TerminalNode infoNode = ScriptableObject.CreateInstance<TerminalNode>();
-            infoNode.name = "TidewaterAirTankInfo";
-            infoNode.clearPreviousText = true;
-            infoNode.displayText =
-                "AIR TANK\n\n"
-                + "A diving cylinder on a backplate and harness. It goes on your back in its own slot "
-                + "and breathes for you " + string.Format("whenever your head is under water: {0:0} seconds of air, and your own breath is still there when it runs dry.\n\n", Plugin.TankSeconds.Value)
-                + "It refills by itself on the ship, or at once at the charging station.\n\n";
-
-            Items.RegisterShopItem(Item, null, null, infoNode, Plugin.TankPrice.Value);
-            _shop = true;
-        }
-
         // Sets the tank's price on the item and on every matching entry in the terminal's
         // buyable list.
         internal static void ApplyPrice(int price)
@@ -326,23 +292,10 @@ namespace Tidewater.AirTank
                     candidate.creditsWorth = price;
             }
         }
-
-        // A network id that stays the same from run to run for the same name.
-        private static uint StableHash(string s)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                // The id is the first four bytes of the MD5 digest read as a uint, in the
-                // machine's byte order.
-                return BitConverter.ToUInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(s)), 0);
-            }
-        }
-
-        private static readonly string[] Templates = { "Jetpack", "Boombox", "Extension ladder", "Flashlight" };
     }
 
     [HarmonyPatch]
-    internal static class TankRegistryPatches
+    internal static partial class TankRegistryPatches
     {
         [HarmonyPatch(typeof(GameNetworkManager), "Start")]
         [HarmonyPostfix]
@@ -351,13 +304,6 @@ namespace Tidewater.AirTank
             // There are two hooks because whichever sees the NetworkManager first must build; the
             // later one returns early.
             Build("GameNetworkManager.Start");
-        }
-
-        [HarmonyPatch(typeof(MenuManager), "Start")]
-        [HarmonyPostfix]
-        private static void MenuManagerStart()
-        {
-            Build("MenuManager.Start");
         }
 
         private static void Build(string from)

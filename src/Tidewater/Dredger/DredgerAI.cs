@@ -59,6 +59,7 @@ namespace Tidewater.Dredger
         private float nextPlan;
         private float nextPatrolPick;
         private readonly List<Vector3> route = new List<Vector3>();
+        private NavMeshPath path1;
         private float yaw;
         private float speed;
         private float circleTurn = 1f;
@@ -458,7 +459,7 @@ namespace Tidewater.Dredger
             {
                 while (routeI < route.Count && Flat(route[routeI] - pos) < 1.2f) routeI++;
                 if (routeI < route.Count) target = route[routeI];
-                else speed0 = 0f; // arrived
+                else if (s != SBite) speed0 = 0f; // arrived
             }
 
             // Heading slews at 90 degrees a second; the further off heading, the slower it goes.

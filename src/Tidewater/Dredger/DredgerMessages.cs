@@ -100,8 +100,9 @@ internal static class DredgerNet
         if (round == null || you == null || you.isPlayerDead) return;
         // An index outside allPlayerScripts is ignored.
         if (player < 0 || player >= round.allPlayerScripts.Length || round.allPlayerScripts[player] != you) return;
-        // Mouth to victim; the gape reaches a little past the teeth.
-        var mouth = buried ? (ai.Den + Vector3.up * 0.2f) : ai.MouthPos;
+        // Mouth to victim; the gape reaches a little past the teeth. Buried, the body lies at its
+        // den, which only the host knows, so the reach is measured from the body.
+        var mouth = buried ? (ai.transform.position + Vector3.up * 0.2f) : ai.MouthPos;
         var p = you.transform.position;
         // Buried, the reach is 1.2 + 0.5 = 1.7; otherwise it is 1.5 + 0.5 = 2.0. Both exceed the
         // 1.6 floor below.

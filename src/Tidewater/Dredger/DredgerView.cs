@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Tidewater.Sea;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -352,4 +351,14 @@ public class DredgerView : MonoBehaviour
             splash.Bubble(new Vector3(transform.position.x, surface, transform.position.z));
         }
     }
+}
+
+/// <summary>The behaviour states the view reacts to, by DredgerAI's state numbers.</summary>
+internal enum DredgerState
+{
+    Rummage = DredgerAI.SPatrol,
+    Telegraph = DredgerAI.SListen,
+    Chase = DredgerAI.STrack,
+    OpenMouth = DredgerAI.SDraw,
+    MouthClosing = DredgerAI.SBite
 }
