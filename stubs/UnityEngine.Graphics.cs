@@ -332,7 +332,7 @@ namespace UnityEngine
         {
             if (_assets.TryGetValue((name, type), out var known) && known != null) return known;
             Object o;
-            if (type == typeof(GameObject) || type == typeof(Object)) o = new GameObject(name, new Transform(), false);
+            if (type == typeof(GameObject) || type == typeof(Object)) o = Blank(name);
             else if (typeof(Component).IsAssignableFrom(type)) o = new GameObject(name, new Transform(), false).AddComponent(type);
             else if (type == typeof(AudioClip)) o = AudioClip.Create(name, 44100, 1, 44100, false);
             else if (type == typeof(Texture2D) || type == typeof(Texture)) o = new Texture2D(2, 2) { name = name };
@@ -341,6 +341,16 @@ namespace UnityEngine
             return _assets[(name, type)] = o;
         }
         public void Unload(bool unloadAllLoadedObjects) { }
+        // A placeholder bundle is text; a line "Name: Comp, Comp" gives that blank object those components.
+        GameObject Blank(string name)
+        {
+            var go = new GameObject(name, new Transform(), false);
+            var line = System.Text.Encoding.UTF8.GetString(bytes ?? new byte[0]).Split('\n').FirstOrDefault(l => l.StartsWith(name + ":"));
+            if (line != null)
+                foreach (var c in line.Substring(name.Length + 1).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                    go.AddComponent(typeof(Object).Assembly.GetType("UnityEngine." + c, true));
+            return go;
+        }
     }
 
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
