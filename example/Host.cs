@@ -231,11 +231,14 @@ public static class Host
         return p;
     }
 
+    static GameObject _prefabs;
+
+    /// <summary>An item prefab, kept asleep under an inactive holder as the game's assets are.</summary>
     static GameObject ItemPrefab(string name, bool scrap, int value)
     {
+        if (_prefabs == null) { _prefabs = new GameObject("Prefabs"); _prefabs.SetActive(false); Object.DontDestroyOnLoad(_prefabs); }
         var go = new GameObject(name.Replace(" ", ""));
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(_prefabs.transform, false);
         go.AddComponent<NetworkObject>();
         var item = ScriptableObject.CreateInstance<Item>();
         item.itemName = name; item.isScrap = scrap; item.minValue = value / 2; item.maxValue = value; item.spawnPrefab = go;

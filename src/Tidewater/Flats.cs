@@ -89,12 +89,10 @@ internal class Flats : MonoBehaviour
 
     private static void SpawnScrap(Item item, Site s, System.Random rng)
     {
-        var go = Instantiate(item.spawnPrefab, s.At + Vector3.up * 0.3f, Quaternion.Euler(0f, s.Yaw, 0f),
-            RoundManager.Instance.spawnedScrapContainer);
+        var go = Instantiate(item.spawnPrefab, s.At, Quaternion.Euler(0f, s.Yaw, 0f), RoundManager.Instance.spawnedScrapContainer);
         var g = go.GetComponent<GrabbableObject>();
         var no = go.GetComponent<NetworkObject>();
         if (g == null || no == null) { Destroy(go); return; }
-        g.fallTime = 0f;
         g.scrapValue = rng.Next(item.minValue, Mathf.Max(item.minValue, item.maxValue) + 1);
         no.Spawn();
         Spawned.Add((no, g.scrapValue));

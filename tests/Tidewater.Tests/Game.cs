@@ -9,8 +9,12 @@ namespace Tidewater.Tests;
 /// <summary>The plug-in, started once per test run the way the example starts it: loaded, the ship built, a host session.</summary>
 public sealed class Game
 {
+    /// <summary>Every line written to stdout: the plug-in's log.</summary>
+    public static readonly System.Collections.Generic.List<string> Log = new();
+
     public Game()
     {
+        System.Console.SetOut(new Tee(System.Console.Out));
         Host.LoadPlugin();
         Plugin.Xmas.TestDate.Value = "02-01";
         Host.BuildShip();
@@ -25,6 +29,28 @@ public sealed class Game
         TimeOfDay.Instance.globalTime = globalTime;
         Frames.Run(4f);
     }
+
+    /// <summary>Runs a step as a connected client (id 7) of another host, then hosts again.</summary>
+    public static void AsClient(System.Action step)
+    {
+        Host.Network.Shutdown();
+        Frames.Run(1f);
+        Host.Network.StartClient(7);
+        Frames.Run(1f);
+        try { step(); }
+        finally
+        {
+            Host.Network.Shutdown();
+            Frames.Run(1f);
+            Host.HostSession();
+            Frames.Run(1f);
+        }
+    }
+}
+
+sealed class Tee(System.IO.TextWriter to) : System.IO.StringWriter
+{
+    public override void WriteLine(string line) { lock (Game.Log) Game.Log.Add(line); to.WriteLine(line); }
 }
 
 [CollectionDefinition("game")]

@@ -1,0 +1,54 @@
+using System.Linq;
+using Example;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace Tidewater.Tests;
+
+[Collection("game")]
+public class FlatsTests
+{
+    [Fact]
+    public void ScrapSpawnLeavesAnchoredSitesWithSyncedValuesAndClientsBuildThem()
+    {
+        Game.Landed();
+        Host.Network.AddRemoteClient(5);
+        RoundManager.Instance.SpawnScrapInLevel();
+        Assert.Equal(Plugin.LowWaterSites.Value, Flats.Spawned.Count);
+        var scrap = Flats.Spawned.Select(s => (g: s.Item1.GetComponent<GrabbableObject>(), value: s.Item2)).ToList();
+        Assert.All(scrap, s => Assert.True(s.value > 0));
+        // The next frame's value sync carries the flats scrap too.
+        foreach (var s in scrap) s.g.scrapValue = 0;
+        Frames.Step();
+        Assert.All(scrap, s => Assert.Equal(s.value, s.g.scrapValue));
+        // Under high water it stays where it lies.
+        Plugin.SeaLevelOffset.Value = 6f;
+        Frames.Run(3f);
+        Assert.All(scrap, s => Assert.False(Floaters.IsFloating(s.g.NetworkObjectId)));
+        Plugin.SeaLevelOffset.Value = 0f;
+        var sites = Markers();
+        var sent = Host.Network.CustomMessagingManager.Sent.Last(m => m.Name == "zenlebex.tidewater.flats");
+        Host.Network.RemoveRemoteClient(5);
+        Game.AsClient(() =>
+        {
+            foreach (Transform m in Flats.Current.transform) Object.Destroy(m.gameObject);
+            Frames.Step();
+            Host.Network.CustomMessagingManager.Deliver("zenlebex.tidewater.flats", 0, sent.Bytes);
+            Assert.Equal(sites, Markers());
+        });
+    }
+
+    [Fact]
+    public void NoSitesWithLowWaterScrapOff()
+    {
+        Game.Landed();
+        Plugin.LowWaterScrap.Value = false;
+        RoundManager.Instance.SpawnScrapInLevel();
+        Plugin.LowWaterScrap.Value = true;
+        Assert.Empty(Flats.Spawned);
+        Assert.Empty(Flats.Anchored);
+    }
+
+    static string[] Markers() => Flats.Current.transform.Cast<Transform>().Select(t => t.name + t.position).ToArray();
+}
