@@ -419,7 +419,7 @@ namespace Tidewater
             var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (p == null || p.isPlayerDead || p.isInHangarShipRoom) return;
             // Only players below the day's high water less seven metres get the text.
-            float dock = Tide.HighWater(Tide.Today) - 7f + Plugin.SeaLevelOffset.Value + (p.isInsideFactory ? Water.InsideOffset : 0f);
+            float dock = Tide.HighWater(Tide.Today) - 7f + Net.SeaOffset + (p.isInsideFactory ? Water.InsideOffset : 0f);
             if (p.transform.position.y >= dock) return;
             LastText = text;
             if (HUDManager.Instance != null) HUDManager.Instance.DisplayStatusEffect(text);

@@ -160,6 +160,40 @@ public class TidesTests
     }
 
     [Fact]
+    public void ClientWarningLineFollowsTheHostsSeaOffset()
+    {
+        Game.Landed(230f);
+        Tide.Today = Spring; Plugin.SeaLevelOffset.Value = 3f;
+        Host.Network.AddRemoteClient(7);
+        Mm.Deliver(Req, 7, null);
+        var answer = Mm.Sent.Last(m => m.Name == Day);
+        Plugin.SeaLevelOffset.Value = 0f;
+        Host.Player.isInHangarShipRoom = false;
+        Host.Player.transform.position = new Vector3(0f, -3f, 0f);
+        try
+        {
+            Host.Network.Shutdown();
+            Frames.Run(1f);
+            Host.Network.StartClient(7);
+            Frames.Run(1f);
+            Assert.True(Mm.Deliver(Day, 0, answer.Bytes));
+            HUDManager.Instance.StatusEffects.Clear();
+            TimeOfDay.Instance.globalTime = 235f;
+            Frames.Run(6f);
+            Assert.Equal(new[] { "Tide falling" }, HUDManager.Instance.StatusEffects);
+        }
+        finally
+        {
+            Host.Player.isInHangarShipRoom = true;
+            Host.Player.transform.position = new Vector3(0f, 0f, -30f);
+            Host.Network.Shutdown();
+            Frames.Run(1f);
+            Host.HostSession();
+            Frames.Run(1f);
+        }
+    }
+
+    [Fact]
     public void PickIsFixedBySaltAndDayOnTheSpringNeapCycle()
     {
         Assert.Equal(Tide.Pick(5, 3, 1f, 0.1f), Tide.Pick(5, 3, 1f, 0.1f));
