@@ -118,8 +118,8 @@ public static class Host
     }
 
     /// <summary>
-    /// The bay: high shore and the ship at the back, mudflats in front, the sea beyond them at +z, and a deep
-    /// channel from the culvert fire exit out to the sea. Ground only (no art).
+    /// The bay: high shore and the ship at the back, mudflats in front, the sea beyond them at +z, a beach down
+    /// to the flats in the east, and a deep channel from the culvert fire exit out to the sea. Ground only (no art).
     /// </summary>
     static void BuildMoon(Scene moon)
     {
@@ -130,6 +130,8 @@ public static class Host
         Ground("FlatsEast", -56f, 65f, 20f, 74f, -9f);
         Ground("Channel", -64f, -56f, 14f, 74f, -10.5f);
         Ground("SeaFloor", -200f, 65f, 74f, 90f, -11f);
+        // A beach stepping down from the east shore to the flats, half a metre a metre.
+        for (int i = 1; i <= 11; i++) Ground("Beach" + i, 45f, 65f, 20f, 20f + i, -3f - 0.5f * i);
         Entrance("MainEntrance", 0, true, new Vector3(0f, -3f, -20f));
         Entrance("MainEntranceInside", 0, false, new Vector3(0f, -203f, -20f));
         Entrance("CulvertExit", 2, true, new Vector3(-60f, -8f, 14f));
@@ -149,6 +151,11 @@ public static class Host
         rock.transform.SetParent(kit.transform, false);
         rock.AddComponent<MeshFilter>().sharedMesh = new Mesh();
         rock.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Kit_rock" };
+        var weed = new GameObject("Weed");
+        weed.transform.SetParent(kit.transform, false);
+        var cutout = new Material(Shader.Find("HDRP/Lit")) { name = "Kit_weed" };
+        cutout.EnableKeyword("_ALPHATEST_ON");
+        weed.AddComponent<MeshRenderer>().sharedMaterial = cutout;
         var glass = new Material(Shader.Find("HDRP/Lit")) { name = "Kit_glass_lit" };
         glass.SetColor("_EmissiveColor", new Color(1f, 0.8f, 0.5f));
         foreach (var (name, at) in new[] { ("KitLamp_lamp_dock_01", new Vector3(-20f, -3f, 18f)), ("KitLamp_lamp_post_01", new Vector3(10f, -3f, -10f)) })
@@ -180,7 +187,9 @@ public static class Host
     {
         var flood = new GameObject("FloodWeather");
         flood.AddComponent<FloodWeather>();
-        flood.AddComponent<AudioSource>();
+        var audio = new GameObject("FloodAudio");
+        audio.transform.SetParent(flood.transform, false);
+        audio.AddComponent<AudioSource>();
         var trigger = new GameObject("WaterTrigger");
         trigger.transform.SetParent(flood.transform, false);
         trigger.AddComponent<QuicksandTrigger>();

@@ -35,9 +35,12 @@ namespace GameNetcodeStuff
         internal bool HeadUnderwater => !isPlayerDead && isUnderwater && underwaterCollider != null && gameplayCamera != null
             && underwaterCollider.bounds.Contains(gameplayCamera.transform.position);
 
-        // The local player's frame: the face filters (and so the drowning timer) are updated.
+        // Set by the host to play the player walking: metres a second the local player's frame moves it.
+        public Vector3 walking;
+
+        // The local player's frame: the face filters (and so the drowning timer) are updated, and the walk moves it.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Update() { if (IsLocal) SetFaceUnderwaterFilters(); }
+        private void Update() { if (IsLocal) SetFaceUnderwaterFilters(); if (IsLocal && thisController != null) thisController.Move(walking * Time.deltaTime); }
 
         // Nothing of the game's own here; the plug-in's postfixes run on it every frame.
         [MethodImpl(MethodImplOptions.NoInlining)]
