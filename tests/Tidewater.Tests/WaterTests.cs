@@ -219,6 +219,24 @@ public class WaterTests
     }
 
     [Fact]
+    public void FloaterNearThePileHeadsForItOnARisingTideAndSnags()
+    {
+        Clock(-210f);
+        float speed = Plugin.DriftSpeed.Value;
+        Plugin.DriftSpeed.Value = 2f;
+        var bell = Put(DriftPile.Centre + new Vector3(0f, Surface - DriftPile.Centre.y - 0.5f, 7f));
+        try
+        {
+            Frames.Run(5f);
+            Assert.True(Floaters.IsSnagged(bell.NetworkObjectId));
+            var at = bell.transform.position;
+            Frames.Run(1f);
+            Assert.Equal((at.x, at.z), (bell.transform.position.x, bell.transform.position.z));
+        }
+        finally { Plugin.DriftSpeed.Value = speed; Object.Destroy(bell.gameObject); }
+    }
+
+    [Fact]
     public void ItemFallingIntoTheSeaSplashesWithRingsAndPopsWhenItSurfaces()
     {
         Clock(-60f);
