@@ -3,6 +3,9 @@
 using System.Linq;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using LethalLib.Modules;
+using ReservedItemSlotCore;
+using ReservedItemSlotCore.Data;
 using TMPro;
 using Tidewater;
 using Unity.Netcode;
@@ -58,8 +61,13 @@ public static class Host
             var tod = ship.AddComponent<TimeOfDay>();
             tod.effects = Enumerable.Range(0, 6).Select(i => new WeatherEffect { name = ((LevelWeatherType)i).ToString() }).ToArray();
             tod.effects[4].effectObject = FloodObject();
+            tod.waterSplashParticle = new GameObject("SplashParticle").AddComponent<ParticleSystem>();
+            tod.waterSplashParticle.transform.SetParent(ship.transform, false);
+            tod.waterSplashParticle.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "Splash" };
             var hud = new GameObject("HUD").AddComponent<HUDManager>();
             hud.breathingUnderwaterAudio = hud.gameObject.AddComponent<AudioSource>();
+            hud.HUDContainer = new GameObject("HUDContainer", typeof(RectTransform));
+            hud.HUDContainer.transform.SetParent(hud.transform, false);
             new GameObject("SoundManager").AddComponent<SoundManager>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
             var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
@@ -71,6 +79,7 @@ public static class Host
             Player = LocalPlayer();
             sor.localPlayerController = Player;
             sor.allPlayerScripts = new[] { Player };
+            sor.ClientPlayerList[0] = 0;
             sor.activeCamera = Player.gameplayCamera;
             gnm.localPlayerController = Player;
         });
@@ -228,8 +237,67 @@ public static class Host
         p.gameplayCamera = head.AddComponent<Camera>();
         p.playerGlobalHead = head.transform;
         p.isInHangarShipRoom = true;
+        // ReservedItemSlotCore's data for the player, with the back bone it holsters items on.
+        var back = new GameObject("spine.003");
+        back.transform.SetParent(go.transform, false);
+        back.transform.localPosition = new Vector3(0f, 1.3f, -0.1f);
+        new ReservedPlayerData(p).boneMap.bones[PlayerBone.Back] = back.transform;
         return p;
     }
+
+    /// <summary>Another player joins the host session: the game's player object for them, in the next player slot (their own again on a rejoin).</summary>
+    public static PlayerControllerB Join(ulong clientId)
+    {
+        var sor = StartOfRound.Instance;
+        var p = sor.allPlayerScripts.FirstOrDefault(x => x.actualClientId == clientId);
+        if (p == null)
+        {
+            p = LocalPlayer();
+            p.name = "Player" + clientId;
+            OnShip(p.gameObject);
+            p.playerClientId = (ulong)sor.allPlayerScripts.Length;
+            p.actualClientId = clientId;
+            sor.ClientPlayerList[clientId] = sor.allPlayerScripts.Length;
+            sor.allPlayerScripts = sor.allPlayerScripts.Append(p).ToArray();
+        }
+        Network.AddRemoteClient(clientId);
+        return p;
+    }
+
+    /// <summary>
+    /// Like a player buying a shop item and picking it up: the item spawned, owned by the player and
+    /// put by ReservedItemSlotCore into its reserved slot.
+    /// </summary>
+    public static GrabbableObject Wear(PlayerControllerB p, string itemName)
+    {
+        var item = Items.shopItems.First(s => s.item.itemName == itemName).item;
+        var g = Object.Instantiate(item.spawnPrefab).GetComponent<GrabbableObject>();
+        OnShip(g.gameObject);
+        g.NetworkObject.Spawn();
+        g.NetworkObject.ChangeOwnership(p.actualClientId);
+        g.isHeld = g.isPocketed = true;
+        g.playerHeldBy = p;
+        var slot = SessionManager.unlockedReservedItemSlots.First(s => s.reservedItemData.ContainsKey(itemName));
+        ReservedPlayerData.allPlayerData[p].SetReservedItem(slot, g);
+        return g;
+    }
+
+    /// <summary>
+    /// A player moved to a spot, marked as the game's triggers mark them: in the ship room inside its
+    /// bounds, in the water (isUnderwater, underwaterCollider) inside a water trigger.
+    /// </summary>
+    public static void Move(PlayerControllerB p, Vector3 at)
+    {
+        p.transform.position = at;
+        p.isInHangarShipRoom = StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(at);
+        var water = Object.FindObjectsOfType<QuicksandTrigger>().Select(q => q.GetComponent<Collider>())
+            .FirstOrDefault(c => c != null && c.GetComponent<QuicksandTrigger>().isWater && c.bounds.Contains(at));
+        p.isUnderwater = water != null;
+        p.underwaterCollider = water;
+    }
+
+    /// <summary>Players and the items they carry belong to the ship's scene, not the moon's.</summary>
+    static void OnShip(GameObject go) => SceneManager.MoveGameObjectToScene(go, SceneManager.GetSceneByName("SampleSceneRelay"));
 
     static GameObject ItemPrefab(string name, bool scrap, int value)
     {
