@@ -57,16 +57,6 @@ static class Bay
         p.health = 100;
         Plugin.ChannelThreat.Value = Plugin.DredgerHearsTanks.Value = Plugin.DredgerKillable.Value = true;
     }
-
-    /// <summary>This process leaves the host session and joins one as client 1 (or back), with today's tide.</summary>
-    public static void Rejoin(bool asClient)
-    {
-        Host.Network.Shutdown();
-        Frames.Run(0.6f);
-        if (asClient) Host.Network.StartClient(1); else Host.Network.StartHost();
-        Frames.Run(0.6f);
-        At(0f);
-    }
 }
 
 [Collection("game")]
@@ -203,9 +193,10 @@ public class DredgerTests : System.IDisposable
     public void ABuriedBiteOnAClientReachesFromTheBody()
     {
         foreach (var old in DredgerAI.All.ToArray()) Object.DestroyImmediate(old.gameObject);
-        Bay.Rejoin(asClient: true);
-        try
+        Game.AsClient(1, () =>
         {
+            Frames.Run(0.6f);
+            Bay.At(0f);
             // Netcode's copy of the host's Dredger, lying at its den.
             var d = Object.Instantiate(DredgerPrefab.SeaRoot, Channel.Den, Quaternion.identity).GetComponent<DredgerAI>();
             d.GetComponent<NetworkObject>().Spawn();
@@ -216,8 +207,7 @@ public class DredgerTests : System.IDisposable
             Assert.True(Host.Network.CustomMessagingManager.Deliver("jdoe.tidewater.dredger.bite", 0, w.ToArray()));
             Assert.Equal(80, p.health);
             Object.DestroyImmediate(d.gameObject);
-        }
-        finally { Bay.Rejoin(asClient: false); }
+        });
     }
 }
 

@@ -77,24 +77,20 @@ public class EelTests : System.IDisposable
         Threat(true, 0f);
         Host.Player.isInHangarShipRoom = true;
         // A second player, joined as client 1, swimming in the channel.
-        var sor = StartOfRound.Instance;
-        var them = new GameObject("Player1").AddComponent<GameNetcodeStuff.PlayerControllerB>();
-        them.actualClientId = them.playerClientId = 1;
-        them.transform.position = MidChannel;
-        sor.allPlayerScripts = sor.allPlayerScripts.Append(them).ToArray();
-        Host.Network.AddRemoteClient(1);
+        var them = Host.Join(1);
+        Host.Move(them, MidChannel);
         Assert.True(Bites());
         var sent = Host.Network.CustomMessagingManager.Sent;
         var bite = sent.Last(m => m.Name == "zenlebex.tidewater.bite");
         var snap = sent.Last(m => m.Name == "zenlebex.tidewater.eel");
         Assert.Equal(new[] { 1UL }, bite.To);
         Assert.Equal(new[] { 1UL }, snap.To);
-        sor.allPlayerScripts = sor.allPlayerScripts.Where(x => x != them).ToArray();
-        Object.DestroyImmediate(them.gameObject);
+        Host.Move(them, new Vector3(0f, 0f, -30f));
 
-        Bay.Rejoin(asClient: true);
-        try
+        Game.AsClient(1, () =>
         {
+            Frames.Run(0.6f);
+            Bay.At(0f);
             var p = Bay.Dive(MidChannel);
             var cmm = Host.Network.CustomMessagingManager;
             Assert.True(cmm.Deliver(snap.Name, 0, snap.Bytes));
@@ -104,7 +100,6 @@ public class EelTests : System.IDisposable
             Assert.True(cmm.Deliver(bite.Name, 0, bite.Bytes));
             Assert.Equal(100 - Plugin.EelBite.Value, p.health);
             Assert.True(Eel.DragUntil > Time.time);
-        }
-        finally { Bay.Rejoin(asClient: false); }
+        });
     }
 }

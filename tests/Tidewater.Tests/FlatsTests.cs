@@ -30,8 +30,9 @@ public class FlatsTests
         var sites = Markers();
         var sent = Host.Network.CustomMessagingManager.Sent.Last(m => m.Name == "zenlebex.tidewater.flats");
         Host.Network.RemoveRemoteClient(5);
-        Game.AsClient(() =>
+        Game.AsClient(7, () =>
         {
+            Frames.Run(1f);
             foreach (Transform m in Flats.Current.transform) Object.Destroy(m.gameObject);
             Frames.Step();
             Host.Network.CustomMessagingManager.Deliver("zenlebex.tidewater.flats", 0, sent.Bytes);

@@ -15,6 +15,8 @@ public sealed class Game
     public Game()
     {
         System.Console.SetOut(new Tee(System.Console.Out));
+        // A fixed seed: the save's salt, so the days' tides, are the same on every run.
+        Random.InitState(7);
         Host.LoadPlugin();
         Plugin.Xmas.TestDate.Value = "02-01";
         Host.BuildShip();
@@ -30,13 +32,12 @@ public sealed class Game
         Frames.Run(4f);
     }
 
-    /// <summary>Runs a step as a connected client (id 7) of another host, then hosts again.</summary>
-    public static void AsClient(System.Action step)
+    /// <summary>Runs a step with this process as client <paramref name="id"/> of another host (the session restarted), then hosts again.</summary>
+    public static void AsClient(ulong id, System.Action step)
     {
         Host.Network.Shutdown();
         Frames.Run(1f);
-        Host.Network.StartClient(7);
-        Frames.Run(1f);
+        Host.Network.StartClient(id);
         try { step(); }
         finally
         {

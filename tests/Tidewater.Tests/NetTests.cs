@@ -23,8 +23,9 @@ public class NetTests
         Assert.Equal(new ulong[] { 5 }, sent.To);
         Plugin.SeaLevelOffset.Value = 0f;
         Plugin.Xmas.Mode.Value = HolidayShared.ChristmasMode.Off;
-        Game.AsClient(() =>
+        Game.AsClient(7, () =>
         {
+            Frames.Run(1f);
             Assert.False(Tide.Today.Valid);
             Assert.True(Host.Network.CustomMessagingManager.Deliver("zenlebex.tidewater.day", 0, sent.Bytes));
             Assert.Equal(day, Tide.Today);

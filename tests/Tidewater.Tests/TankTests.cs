@@ -38,7 +38,8 @@ public class TankTests : IDisposable
         Plugin.TankPrice.Value = 80;
         try
         {
-            AsClient(() => Host.Network.CustomMessagingManager.Deliver(TankNet.MsgPrice, 0, price));
+            if (StartOfRound.Instance.shipHasLanded) Host.TakeOff();
+            Game.AsClient(1, () => { Frames.Run(1f); Host.Network.CustomMessagingManager.Deliver(TankNet.MsgPrice, 0, price); });
             Assert.Equal(120, TankRegistry.Item.creditsWorth);
         }
         finally { TankRegistry.ApplyPrice(80); }
@@ -173,11 +174,12 @@ public class TankTests : IDisposable
         Assert.False(TankWornRule.NeedsFix(false, false, false));
     }
 
-    /// <summary>After each test: the local player back in the ship, player 1 not breathing from a tank.</summary>
+    /// <summary>After each test: the local player back in the ship without a tank, player 1 not breathing from a tank.</summary>
     public void Dispose()
     {
         Host.Move(Host.Player, Ship);
         State(1, 1, 0);
+        if (_mine != null) { ReservedPlayerData.allPlayerData[Host.Player].SetReservedItem(TankRegistry.Slot, null); UnityEngine.Object.Destroy(_mine.gameObject); _mine = null; }
     }
 
     /// <summary>The local player on the moon at high water, back in the ship with their own full tank on.</summary>
@@ -203,23 +205,5 @@ public class TankTests : IDisposable
         int from = sent.Count;
         act();
         return sent.Skip(from).Where(m => m.Name.StartsWith("zenlebex.tidewater.tank")).ToList();
-    }
-
-    /// <summary>In orbit, the session restarted as client 1 for the action, then as the host again.</summary>
-    static void AsClient(Action act)
-    {
-        if (StartOfRound.Instance.shipHasLanded) Host.TakeOff();
-        Host.Network.Shutdown();
-        Frames.Run(1f);
-        Host.Network.StartClient(1);
-        Frames.Run(1f);
-        try { act(); }
-        finally
-        {
-            Host.Network.Shutdown();
-            Frames.Run(1f);
-            Host.HostSession();
-            Frames.Run(1f);
-        }
     }
 }

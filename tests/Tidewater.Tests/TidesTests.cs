@@ -58,12 +58,9 @@ public class TidesTests
         var answer = Mm.Sent.Last(m => m.Name == Day);
         Assert.Equal(new ulong[] { 7 }, answer.To);
         Plugin.SeaLevelOffset.Value = 0f;
-        try
+        Game.AsClient(7, () =>
         {
-            Host.Network.Shutdown();
-            Frames.Run(1f);
             Assert.False(Tide.Today.Valid);
-            Host.Network.StartClient(7);
             Frames.Run(7f);
             Assert.Equal(3, Mm.Sent.Count(m => m.Name == Req && m.To.SequenceEqual(new ulong[] { 0 })));
             Assert.True(Mm.Deliver(Day, 0, answer.Bytes));
@@ -71,14 +68,7 @@ public class TidesTests
             Assert.Equal(1.5f, Net.SeaOffset);
             Frames.Run(7f);
             Assert.Equal(3, Mm.Sent.Count(m => m.Name == Req));
-        }
-        finally
-        {
-            Host.Network.Shutdown();
-            Frames.Run(1f);
-            Host.HostSession();
-            Frames.Run(1f);
-        }
+        });
     }
 
     /// <summary>A fixed day: high water +2.5 m at 10:00, the rise past the dock at 7:08.</summary>
@@ -172,24 +162,20 @@ public class TidesTests
         Host.Player.transform.position = new Vector3(0f, -3f, 0f);
         try
         {
-            Host.Network.Shutdown();
-            Frames.Run(1f);
-            Host.Network.StartClient(7);
+            Game.AsClient(7, () =>
+            {
             Frames.Run(1f);
             Assert.True(Mm.Deliver(Day, 0, answer.Bytes));
             HUDManager.Instance.StatusEffects.Clear();
             TimeOfDay.Instance.globalTime = 235f;
             Frames.Run(6f);
             Assert.Equal(new[] { "Tide falling" }, HUDManager.Instance.StatusEffects);
+            });
         }
         finally
         {
             Host.Player.isInHangarShipRoom = true;
             Host.Player.transform.position = new Vector3(0f, 0f, -30f);
-            Host.Network.Shutdown();
-            Frames.Run(1f);
-            Host.HostSession();
-            Frames.Run(1f);
         }
     }
 
