@@ -84,7 +84,6 @@ public class EndOfGameStats { public int daysSpent; }
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName = "", sceneName = "";
-    public int levelID;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
 }
 
@@ -112,8 +111,7 @@ public class StartOfRound : NetworkBehaviour
 public class WeatherEffect
 {
     public string name;
-    public GameObject effectObject, effectPermanentObject;
-    public bool effectEnabled;
+    public GameObject effectObject;
 }
 
 public class TimeOfDay : NetworkBehaviour
@@ -121,7 +119,7 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance { get; private set; }
     public WeatherEffect[] effects = new WeatherEffect[0];
     public ParticleSystem waterSplashParticle, waterSplashParticleSmall;
-    public float globalTime, globalTimeSpeedMultiplier = 1f, lengthOfHours = 60f, totalTime = 1080f, globalTimeAtEndOfDay = 1080f,
+    public float globalTime, globalTimeSpeedMultiplier = 1f, totalTime = 1080f, globalTimeAtEndOfDay = 1080f,
         currentDayTime, normalizedTimeOfDay, timeUntilDeadline;
     public int numberOfHours = 18, hour;
     // Set by the host when the day's clock runs (after landing): globalTime then moves with the frames.
@@ -165,7 +163,7 @@ public class ScanNodeProperties : MonoBehaviour
     public bool requiresLineOfSight = true;
 }
 
-public class ItemGroup : ScriptableObject { public string itemSpawnTypeName = ""; }
+public class ItemGroup : ScriptableObject { }
 
 public class Item : ScriptableObject
 {
@@ -249,7 +247,6 @@ public class GrabbableObject : NetworkBehaviour
         return land;
     }
 
-    public void EnablePhysics(bool enable) { foreach (var c in GetComponentsInChildren<Collider>(true)) if (c.GetComponent<ScanNodeProperties>() == null) c.enabled = enable; }
     public void EnableItemMeshes(bool enable) { foreach (var r in GetComponentsInChildren<MeshRenderer>(true)) r.enabled = enable; }
     public void SetScrapValue(int setValueTo)
     {
@@ -278,11 +275,10 @@ public class AISearchRoutine { }
 public class EnemyBehaviourState
 {
     public string name = "", parameterString = "";
-    public bool boolValue;
 }
 
 [System.Serializable]
-public class MiscAnimation { public string AnimString = ""; public float priority; }
+public class MiscAnimation { public float priority; }
 
 public class EnemyType : ScriptableObject
 {
@@ -455,7 +451,6 @@ public class TerminalKeyword : ScriptableObject
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
-    public List<TerminalNode> specialNodes = new List<TerminalNode>();
 }
 
 public class Terminal : NetworkBehaviour

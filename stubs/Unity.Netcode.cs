@@ -28,8 +28,6 @@ namespace Unity.Netcode
         public bool IsInitialized => _b != null && _b.data != null;
         public int Position => _b.pos;
         public int Length => Math.Max(_b.length, _b.pos);
-        public int Capacity => _b.data.Length;
-        public int MaxCapacity => _b.max;
 
         bool Room(int bytes, bool throwing)
         {
@@ -168,7 +166,7 @@ namespace Unity.Netcode
         public void Remove(GameObject prefab) => _list.RemoveAll(p => p.Prefab == prefab);
     }
 
-    public class NetworkConfig { public NetworkPrefabs Prefabs = new NetworkPrefabs(); public uint ProtocolVersion; }
+    public class NetworkConfig { public NetworkPrefabs Prefabs = new NetworkPrefabs(); }
 
     public class NetworkSpawnManager
     {
@@ -176,7 +174,6 @@ namespace Unity.Netcode
         internal ulong next = 1;
     }
 
-    public class NetworkClient { public ulong ClientId; public NetworkObject PlayerObject; }
 
     // The host program starts a session with StartHost() or StartClient(id), lets remote clients join a
     // host with AddRemoteClient(id), and ends it with Shutdown().
@@ -185,9 +182,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
         public static event Action<NetworkManager> OnInstantiated;
-        public static event Action<NetworkManager> OnDestroying;
-        public event Action OnServerStarted;
-        public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public bool IsServer { get; private set; }
@@ -195,12 +189,9 @@ namespace Unity.Netcode
         public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
-        public bool ShutdownInProgress => false;
         public ulong LocalClientId { get; private set; }
         readonly List<ulong> _ids = new List<ulong>();
-        readonly Dictionary<ulong, NetworkClient> _clients = new Dictionary<ulong, NetworkClient>();
         public IReadOnlyList<ulong> ConnectedClientsIds => _ids;
-        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => _clients;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; } = new NetworkSpawnManager();
 
@@ -212,7 +203,6 @@ namespace Unity.Netcode
 
         void OnDestroy()
         {
-            OnDestroying?.Invoke(this);
             if (Singleton == this) Singleton = null;
         }
 
@@ -231,15 +221,12 @@ namespace Unity.Netcode
         {
             if (_ids.Contains(id)) return;
             _ids.Add(id);
-            _clients[id] = new NetworkClient { ClientId = id };
         }
 
         public bool StartHost()
         {
             Begin(true, ServerClientId);
             Join(ServerClientId);
-            OnServerStarted?.Invoke();
-            OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
 
@@ -249,28 +236,22 @@ namespace Unity.Netcode
             Begin(false, localClientId);
             Join(ServerClientId);
             Join(localClientId);
-            OnClientConnectedCallback?.Invoke(localClientId);
             return true;
         }
 
-        public void AddRemoteClient(ulong clientId) { Join(clientId); if (IsServer) OnClientConnectedCallback?.Invoke(clientId); }
-        public void RemoveRemoteClient(ulong clientId)
-        {
-            if (_ids.Remove(clientId)) { _clients.Remove(clientId); OnClientDisconnectCallback?.Invoke(clientId); }
-        }
+        public void AddRemoteClient(ulong clientId) => Join(clientId);
+        public void RemoveRemoteClient(ulong clientId) => _ids.Remove(clientId);
 
         public void Shutdown(bool discardMessageQueue = false)
         {
             IsServer = IsHost = IsClient = IsListening = IsConnectedClient = false;
             _ids.Clear();
-            _clients.Clear();
             CustomMessagingManager = null;
             foreach (var o in SpawnManager.SpawnedObjects.Values.ToList()) if (o != null) o.IsSpawned = false;
             SpawnManager.SpawnedObjects.Clear();
         }
 
         public void AddNetworkPrefab(GameObject prefab) { if (!NetworkConfig.Prefabs.Contains(prefab)) NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab }); }
-        public void RemoveNetworkPrefab(GameObject prefab) => NetworkConfig.Prefabs.Remove(prefab);
     }
 
     public sealed class NetworkObject : MonoBehaviour
@@ -293,16 +274,6 @@ namespace Unity.Netcode
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-        public void Despawn(bool destroy = true)
-        {
-            if (IsSpawned)
-            {
-                IsSpawned = false;
-                NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-                foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
-            }
-            if (destroy) Destroy(gameObject);
-        }
         void OnDestroy()
         {
             var nm = NetworkManager.Singleton;
@@ -323,7 +294,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get { var o = NetworkObject; return o != null ? o.NetworkObjectId : 0; } }
         public ulong OwnerClientId { get { var o = NetworkObject; return o != null ? o.OwnerClientId : 0; } }
         public virtual void OnNetworkSpawn() { }
-        public virtual void OnNetworkDespawn() { }
         public virtual void OnDestroy() { }
     }
 

@@ -21,7 +21,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         AudioClip() { }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[Math.Max(0, lengthSamples * channels)] };
@@ -32,20 +31,13 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, at, Math.Min(data.Length, _data.Length - at));
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            if (data == null || at < 0 || at > _data.Length) return false;
-            Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, panStereo, time;
-        public bool loop, playOnAwake = true, mute;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, time;
+        public bool loop, playOnAwake = true;
         public int priority = 128;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
@@ -69,6 +61,6 @@ namespace UnityEngine
 
     public class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency = 5000f, lowpassResonanceQ = 1f;
+        public float cutoffFrequency = 5000f;
     }
 }

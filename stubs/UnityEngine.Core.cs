@@ -250,7 +250,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; routines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
         internal void StepCoroutines()
         {
@@ -282,7 +281,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = Quaternion.Normalize(value); }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => parentT == null ? _lp : parentT.TransformPoint(_lp);
@@ -300,7 +298,6 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => kids.Count;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -316,7 +313,6 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -342,7 +338,6 @@ namespace UnityEngine
             }
             if (was != go.Live) Life.HierarchyActivity(go, !was);
         }
-        public Transform GetChild(int index) => kids[index];
         public Transform Find(string n)
         {
             Transform t = this;
@@ -400,13 +395,10 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => _unscaled;
         public static float realtimeSinceStartup => (float)_unscaled;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt)
         {
-            unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             _time += deltaTime;
             _unscaled += dt;
             frameCount++;
@@ -418,7 +410,6 @@ namespace UnityEngine
         public static void Log(object message) => Write("Info", message);
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
-        public static void LogException(Exception exception) => Write("Error", exception);
         static void Write(string level, object message) => Console.Out.WriteLine("[" + level + ":Unity] " + message);
     }
 

@@ -118,12 +118,6 @@ namespace UnityEngine
         public Bounds bounds { get { var m = BoundsMesh; return m != null ? Collider.WorldBox(transform, m.bounds.center, m.bounds.size) : new Bounds(transform.position, Vector3.zero); } }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => _blocks[materialIndex] = properties?.Copy();
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => GetPropertyBlock(dest, -1);
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
-        {
-            dest.Clear();
-            if (_blocks.TryGetValue(materialIndex, out var b) && b != null) dest.CopyFrom(b);
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -204,9 +198,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _t[name] = value;
         public Texture GetTexture(string name) => _t.TryGetValue(name, out var v) ? v : null;
         public void SetTextureScale(string name, Vector2 value) => _scale[name] = value;
-        public Vector2 GetTextureScale(string name) => _scale.TryGetValue(name, out var v) ? v : Vector2.one;
         public void SetTextureOffset(string name, Vector2 value) => _offset[name] = value;
-        public Vector2 GetTextureOffset(string name) => _offset.TryGetValue(name, out var v) ? v : Vector2.zero;
     }
 
     public class Texture : Object
@@ -223,7 +215,6 @@ namespace UnityEngine
     {
         internal Color[] pixels;
         public TextureFormat format;
-        public bool isReadable => pixels != null;
         Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -397,9 +388,8 @@ namespace UnityEngine
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f;
             public int maxParticles = 1000;
-            public float duration = 5f;
         }
-        public class EmissionModule : Module { public MinMaxCurve rateOverTime = 10f; }
+        public class EmissionModule : Module { }
         public class ShapeModule : Module { public ParticleSystemShapeType shapeType; public float radius = 1f, angle = 25f; }
         public class NoiseModule : Module { public MinMaxCurve strength = 1f, scrollSpeed = 0f; public float frequency = 0.5f; }
         public class SizeOverLifetimeModule : Module { public MinMaxCurve size = 1f; }
@@ -509,7 +499,7 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public VolumeParameter<bool> enabled = new VolumeParameter<bool>(false);
         public VolumeParameter<FogColorMode> colorMode = new VolumeParameter<FogColorMode>(FogColorMode.SkyColor);
-        public VolumeParameter<Color> color = new VolumeParameter<Color>(Color.grey), tint = new VolumeParameter<Color>(Color.white),
+        public VolumeParameter<Color> color = new VolumeParameter<Color>(new Color(0.5f, 0.5f, 0.5f)), tint = new VolumeParameter<Color>(Color.white),
             albedo = new VolumeParameter<Color>(Color.white);
         public VolumeParameter<float> meanFreePath = new VolumeParameter<float>(400f), baseHeight = new VolumeParameter<float>(0f),
             maximumHeight = new VolumeParameter<float>(50f);
@@ -543,7 +533,7 @@ namespace UnityEngine.UI
         public Material material;
     }
     public class MaskableGraphic : Graphic { }
-    public class Image : MaskableGraphic { public Sprite sprite; }
+    public class Image : MaskableGraphic { }
     public class RawImage : MaskableGraphic { public Texture texture; }
 }
 

@@ -6,8 +6,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
@@ -16,8 +14,6 @@ namespace UnityEngine
     public class AsyncOperation
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 }
 
@@ -61,7 +57,6 @@ namespace UnityEngine.SceneManagement
         static readonly Data _dontDestroy = new Data { handle = DontDestroyHandle, name = "DontDestroyOnLoad", loaded = true };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
         internal static Data Get(int h) => h == DontDestroyHandle ? _dontDestroy : _all.FirstOrDefault(d => d.handle == h);
         internal static bool IsLoadedHandle(int h)
@@ -74,14 +69,7 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => _loaded.Count;
         public static Scene GetSceneAt(int index) => new Scene(_loaded[index].handle);
-        public static Scene GetActiveScene() => new Scene(ActiveHandle);
         public static Scene GetSceneByName(string name) => new Scene(_loaded.FirstOrDefault(d => d.name == name)?.handle ?? 0);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.handle == DontDestroyHandle) return false;
-            _active = scene.handle;
-            return true;
-        }
 
         public static Scene CreateScene(string sceneName)
         {
@@ -121,7 +109,6 @@ namespace UnityEngine.SceneManagement
             d.loaded = false;
             _loaded.Remove(d);
             if (_active == d.handle) _active = 0;
-            sceneUnloaded?.Invoke(new Scene(d.handle));
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -222,7 +209,6 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData;
-        public static Terrain activeTerrain => Object.FindObjectOfType<Terrain>();
     }
 
     public class TerrainData : Object { public Vector3 size; }
@@ -381,7 +367,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners = new Vector3[0];
         public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { corners = new Vector3[0]; }
     }
 
     // There is no baked mesh: every point is on it, and paths are straight lines.
