@@ -13,6 +13,8 @@ public class FlatsTests
     public void ScrapSpawnLeavesAnchoredSitesWithSyncedValuesAndClientsBuildThem()
     {
         Game.Landed();
+        // A day without a king tide, whose low water lays the flats open.
+        Tide.Today = Tide.Pick(1, StartOfRound.Instance.gameStats.daysSpent, 1f, 0f);
         Host.Network.AddRemoteClient(5);
         RoundManager.Instance.SpawnScrapInLevel();
         Assert.Equal(Plugin.LowWaterSites.Value, Flats.Spawned.Count);
