@@ -54,10 +54,12 @@ public class TidesTests
         var host = Tide.Today;
         Host.Network.AddRemoteClient(7);
         Plugin.SeaLevelOffset.Value = 1.5f;
+        Plugin.Xmas.Mode.Value = HolidayShared.ChristmasMode.On;
         Assert.True(Mm.Deliver(Req, 7, null));
         var answer = Mm.Sent.Last(m => m.Name == Day);
         Assert.Equal(new ulong[] { 7 }, answer.To);
         Plugin.SeaLevelOffset.Value = 0f;
+        Plugin.Xmas.Mode.Value = HolidayShared.ChristmasMode.Auto;
         Game.AsClient(7, () =>
         {
             Assert.False(Tide.Today.Valid);
@@ -66,6 +68,8 @@ public class TidesTests
             Assert.True(Mm.Deliver(Day, 0, answer.Bytes));
             Assert.Equal(host, Tide.Today);
             Assert.Equal(1.5f, Net.SeaOffset);
+            // The host's Christmas word rides in the same message.
+            Assert.True(Plugin.Xmas.On);
             Frames.Run(7f);
             Assert.Equal(3, Mm.Sent.Count(m => m.Name == Req));
         });
