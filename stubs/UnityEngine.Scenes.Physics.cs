@@ -13,7 +13,6 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; } = true;
     }
 }
 
