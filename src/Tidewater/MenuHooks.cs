@@ -224,6 +224,7 @@ internal static class MenuHooks
     static string SetOffset(float m)
     {
         Plugin.SeaLevelOffset.Value = m;
+        Net.Broadcast();
         // The format prints "+1", "-1" and plain "0".
         return $"set the sea level offset to {m:+0;-0;0} m";
     }

@@ -18,10 +18,23 @@ public class MenuTests
         Game.Landed();
         TimeOfDay.Instance.currentDayTimeStarted = false;
         float before = Water.OutsideSurface;
+        var mm = Host.Network.CustomMessagingManager;
+        Host.Network.AddRemoteClient(9);
         Assert.Equal("set the sea level offset to +1 m", MenuApi.Invoke(Tab, "Sea level offset", 1));
         Frames.Step();
         Assert.Equal(before + 1f, Water.OutsideSurface, 3);
+        // The connected client gets the day with the new offset, and its water follows.
+        var day = mm.Sent.Last(m => m.Name == "zenlebex.tidewater.day" && m.To.SequenceEqual(new ulong[] { 9 }));
         MenuApi.Invoke(Tab, "Sea level offset", 0);
+        Host.Network.RemoveRemoteClient(9);
+        Game.AsClient(9, () =>
+        {
+            Frames.Run(1f);
+            Assert.True(Host.Network.CustomMessagingManager.Deliver(day.Name, 0, day.Bytes));
+            Frames.Step();
+            Assert.Equal(1f, Net.SeaOffset);
+            Assert.Equal(before + 1f, Water.OutsideSurface, 3);
+        });
         TimeOfDay.Instance.currentDayTimeStarted = true;
     }
 
