@@ -62,7 +62,8 @@ namespace Tidewater
             DriftPile.Create(holder.transform);
             Flats.Create(holder.transform);
             Channel.Create(holder.transform);
-            Eel.Create(holder.transform);
+            // The sea Dredger comes in place of the eel.
+            if (!Plugin.DredgerSea.Value) Eel.Create(holder.transform);
             Daylight.Create(holder.transform);
             string tOthers = Lap();
 

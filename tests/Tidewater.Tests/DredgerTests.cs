@@ -55,7 +55,7 @@ static class Bay
         p.isInHangarShipRoom = p.isPlayerControlled = true;
         p.isUnderwater = p.isPlayerDead = false;
         p.health = 100;
-        Plugin.ChannelThreat.Value = Plugin.DredgerHearsTanks.Value = Plugin.DredgerKillable.Value = true;
+        Plugin.ChannelThreat.Value = Plugin.DredgerHearsTanks.Value = Plugin.DredgerKillable.Value = Plugin.DredgerSea.Value = true;
     }
 }
 
@@ -102,6 +102,24 @@ public class DredgerTests : System.IDisposable
         Frames.Run(30f, 0.05f);
         Assert.Equal(DredgerAI.SBuried, d.State);
         Assert.True(Vector3.Distance(d.transform.position, d.Den) < 0.5f);
+    }
+
+    [Fact]
+    public void APatrolBlockedAheadPicksAnotherRoute()
+    {
+        var d = Spawned(-300f);
+        TimeOfDay.Instance.globalTime = 310f;   // high water
+        Frames.Run(40f, 0.05f);
+        // Along the channel it runs into a trench wall; there it must not stay.
+        float moved = 0f;
+        for (int i = 0; i < 60; i++)
+        {
+            var was = d.transform.position;
+            Frames.Run(1f, 0.05f);
+            moved += Vector3.Distance(was, d.transform.position);
+        }
+        Assert.Equal(DredgerAI.SPatrol, d.State);
+        Assert.True(moved > 10f, $"moved {moved} m");
     }
 
     [Fact]

@@ -15,10 +15,12 @@ public class EelTests : System.IDisposable
 
     static readonly Vector3 MidChannel = new Vector3(-60f, -10.5f, 44f);
 
-    /// <summary>The bay with the eel on or off and no Dredger about.</summary>
+    /// <summary>The bay, landed with the sea Dredger off so the eel is there, with the eel on or off and no Dredger about.</summary>
     static void Threat(bool on, float fromHigh)
     {
         Plugin.ChannelThreat.Value = on;
+        Plugin.DredgerSea.Value = false;
+        if (Eel.Current == null) Host.TakeOff();
         Bay.At(fromHigh);
         foreach (var d in DredgerAI.All.ToArray()) Object.DestroyImmediate(d.gameObject);
     }

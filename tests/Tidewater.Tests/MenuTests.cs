@@ -109,6 +109,8 @@ public class MenuTests
             Plugin.DredgerSea.Value = sea;
             Game.Landed();
             Assert.Equal(sea, DredgerAI.All.Any(d => d.isOutside));
+            // The sea Dredger comes in place of the eel.
+            Assert.Equal(sea, Eel.Current == null);
         }
     }
 }

@@ -498,7 +498,7 @@ namespace Tidewater.Dredger
                         if (CanSwim(pos, w, surf, lookAhead)) { pos = w; any = true; break; }
                     }
                     // Blocked ahead and to both sides: it stops and re-plans.
-                    if (!any) { speed = 0f; nextPlan = 0f; if (s == SBite) lungeLeft = 0f; }
+                    if (!any) { speed = 0f; nextPlan = 0f; if (s == SBite) lungeLeft = 0f; if (s == SPatrol) route.Clear(); }
                 }
             }
 
