@@ -53,7 +53,8 @@ public class TankTests : IDisposable
         Frames.Run(3f);
         Assert.Equal(1f, StartOfRound.Instance.drowningTimer);
         Assert.Equal(0f, HUDManager.Instance.breathingUnderwaterAudio.volume);
-        Assert.InRange(tank.Air, 0.955f, 0.985f);
+        // Exactly 3 s of a 120 s tank: the owner's air is not snapped to the whole percent it syncs.
+        Assert.Equal(1f - 3f / 120f, tank.Air, 3);
     }
 
     [Fact]

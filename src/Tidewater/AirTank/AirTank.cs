@@ -28,6 +28,7 @@ internal partial class TankLocal : MonoBehaviour
     private const float GaugeLinger = 3f;
 
     private float lastSynced = -1f;
+    private float ownAir = -1f;
     private float syncAt;
     private bool lowWarned;
     private bool refilling;
@@ -54,6 +55,8 @@ internal partial class TankLocal : MonoBehaviour
         // Only the owner drains, refills and syncs, so air is counted once.
         if (tank != null && tank.IsOwner)
         {
+            // The battery sync reaches the owner too, as a whole percent: the owner keeps its exact air.
+            if (tank.Air != ownAir && tank.Air == Mathf.RoundToInt(lastSynced * 100f) / 100f) tank.Air = ownAir;
             if (TankAir.Breathing)
             {
                 // Air is a 0..1 fraction. For example, with 300 s and a 0.02 s frame it drops by
@@ -86,6 +89,7 @@ internal partial class TankLocal : MonoBehaviour
                 if (tank.Air >= 1f) Sync(tank, true);
             }
             if (tank.Air * seconds > LowSeconds * 1.05f) lowWarned = false;
+            ownAir = tank.Air;
             Sync(tank, false);
         }
 
