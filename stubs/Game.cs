@@ -438,7 +438,7 @@ public class TerminalNode : ScriptableObject
 {
     public string displayText = "", creatureName = "";
     public bool clearPreviousText;
-    public int maxCharactersToType = 25;
+    public int maxCharactersToType = 25, creatureFileID = -1;
 }
 
 public class TerminalKeyword : ScriptableObject
@@ -451,6 +451,7 @@ public class TerminalKeyword : ScriptableObject
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
+    public List<TerminalNode> enemyFiles = new List<TerminalNode>();
 }
 
 public class Terminal : NetworkBehaviour

@@ -1,5 +1,7 @@
-// Small working replacement for the LethalLib mod: network prefabs (handed to the stand-in NetworkManager), shop items and enemies, kept in public lists.
+// Small working replacement for the LethalLib mod: network prefabs (handed to the stand-in NetworkManager), shop items and enemies, kept in public lists and handed to the terminal when it starts.
 using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -49,6 +51,7 @@ namespace LethalLib.Modules
 
         public static void RegisterShopItem(Item shopItem, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1)
         {
+            TerminalHook.Patch();
             if (price >= 0) shopItem.creditsWorth = price;
             shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth });
         }
@@ -71,8 +74,40 @@ namespace LethalLib.Modules
         public static void RegisterEnemy(EnemyType enemy, SpawnType spawnType, Dictionary<Levels.LevelTypes, int> levelRarities = null,
             Dictionary<string, int> customLevelRarities = null, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null)
         {
+            TerminalHook.Patch();
             spawnableEnemies.Add(new SpawnableEnemy { enemy = enemy, spawnType = spawnType, levelRarities = levelRarities ?? new Dictionary<Levels.LevelTypes, int>(),
                 customLevelRarities = customLevelRarities ?? new Dictionary<string, int>(), terminalNode = infoNode, infoKeyword = infoKeyword });
+        }
+    }
+
+    // Patched in at the first registration, before Terminal.Start: the example builds GameNetworkManager (whose Start registers the
+    // air tank) in the ship scene, after the terminal's Awake; and the plug-in's own Start postfix reads the scan ids set here.
+    // The shop items join the buyable list; each enemy's file joins the enemy files once, its index the file's id, which the
+    // enemy prefab's scan node takes; the file's keyword joins the keywords.
+    static class TerminalHook
+    {
+        static Harmony _harmony;
+
+        internal static void Patch()
+        {
+            if (_harmony != null) return;
+            _harmony = new Harmony("LethalLib");
+            _harmony.Patch(AccessTools.Method(typeof(Terminal), "Start"), prefix: new HarmonyMethod(typeof(TerminalHook), nameof(Start)));
+        }
+
+        static void Start(Terminal __instance)
+        {
+            foreach (var s in Items.shopItems)
+                if (!__instance.buyableItemsList.Contains(s.item)) __instance.buyableItemsList = __instance.buyableItemsList.Append(s.item).ToArray();
+            var list = __instance.terminalNodes;
+            foreach (var e in Enemies.spawnableEnemies)
+            {
+                if (e.terminalNode == null) continue;
+                if (!list.enemyFiles.Contains(e.terminalNode)) { e.terminalNode.creatureFileID = list.enemyFiles.Count; list.enemyFiles.Add(e.terminalNode); }
+                if (e.infoKeyword != null && !list.allKeywords.Contains(e.infoKeyword)) list.allKeywords = list.allKeywords.Append(e.infoKeyword).ToArray();
+                var scan = e.enemy.enemyPrefab != null ? e.enemy.enemyPrefab.GetComponentInChildren<ScanNodeProperties>(true) : null;
+                if (scan != null) scan.creatureScanID = e.terminalNode.creatureFileID;
+            }
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using Example;
+using Tidewater.Dredger;
 using Xunit;
 
 namespace Tidewater.Tests;
@@ -13,6 +14,14 @@ public class StartTests
         TerminalPatch_AwakeAgain();
         Assert.Single(Host.Terminal.terminalNodes.allKeywords, k => k.word == "tides");
         Assert.StartsWith("TIDEWATER TIDE TABLE", Host.Terminal.Type("tides"));
+    }
+
+    [Fact]
+    public void TerminalShowsTheDredgersFileAndBothDredgersShareItsScanId()
+    {
+        Assert.StartsWith("DREDGER", Host.Terminal.Type("dredger"));
+        var inside = DredgerPrefab.InsideRoot.GetComponentInChildren<ScanNodeProperties>(true).creatureScanID;
+        Assert.Equal((0, 0), (inside, DredgerPrefab.SeaRoot.GetComponentInChildren<ScanNodeProperties>(true).creatureScanID));
     }
 
     [Fact]

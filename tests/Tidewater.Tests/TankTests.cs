@@ -40,7 +40,7 @@ public class TankTests : IDisposable
         {
             if (StartOfRound.Instance.shipHasLanded) Host.TakeOff();
             Game.AsClient(1, () => { Frames.Run(1f); Host.Network.CustomMessagingManager.Deliver(TankNet.MsgPrice, 0, price); });
-            Assert.Equal(120, TankRegistry.Item.creditsWorth);
+            Assert.Equal(120, Host.Terminal.buyableItemsList.Single(i => i.itemName == "Air tank").creditsWorth);
         }
         finally { TankRegistry.ApplyPrice(80); }
     }
