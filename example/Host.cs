@@ -11,6 +11,8 @@ using Tidewater;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -68,7 +70,14 @@ public static class Host
             hud.breathingUnderwaterAudio = hud.gameObject.AddComponent<AudioSource>();
             hud.HUDContainer = new GameObject("HUDContainer", typeof(RectTransform));
             hud.HUDContainer.transform.SetParent(hud.transform, false);
-            new GameObject("SoundManager").AddComponent<SoundManager>();
+            hud.underwaterScreenFilter = new GameObject("UnderwaterScreenFilter").AddComponent<Volume>();
+            hud.underwaterScreenFilter.transform.SetParent(hud.transform, false);
+            hud.underwaterScreenFilter.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
+            hud.underwaterScreenFilter.sharedProfile.Add<Fog>();
+            var sounds = new GameObject("SoundManager").AddComponent<SoundManager>();
+            sounds.waterSplashSFXSmall = Enumerable.Range(1, 3).Select(i => AudioClip.Create("WaterSplashSmall" + i, 22050, 1, 44100, false)).ToArray();
+            var weather = new GameObject("TimeAndWeather");
+            new GameObject("LocalFog").AddComponent<LocalVolumetricFog>().transform.SetParent(weather.transform, false);
             new GameObject("RoundManager").AddComponent<RoundManager>();
             var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
             settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
@@ -149,6 +158,13 @@ public static class Host
         dungeon.Generator.DungeonFlow = ScriptableObject.CreateInstance<DunGen.DungeonFlow>();
         dungeon.Generator.DungeonFlow.name = "PumpingWorksFlow";
         RoundManager.Instance.dungeonGenerator = dungeon;
+        // The culvert silt trap near the inside fire exit: its pond's gravel.
+        var trap = new GameObject("PW_K_SiltTrap");
+        trap.transform.SetParent(dungeon.transform, false);
+        trap.transform.position = new Vector3(-60f, -225f, 40f);
+        var gravel = new GameObject("Gravel") { tag = "Gravel" };
+        gravel.transform.SetParent(trap.transform, false);
+        gravel.AddComponent<BoxCollider>().size = new Vector3(4f, 0.5f, 4f);
         foreach (var at in new[] { new Vector3(-180f, -3f, -40f), new Vector3(50f, -3f, -40f), new Vector3(0f, -3f, 0f),
                      new Vector3(-180f, -9f, 70f), new Vector3(50f, -9f, 70f), new Vector3(-100f, -9f, 40f), new Vector3(-30f, -9f, 50f) })
             new GameObject("OutsideAINode") { tag = "OutsideAINode" }.transform.position = at;

@@ -55,7 +55,7 @@ static class Bay
         p.isInHangarShipRoom = p.isPlayerControlled = true;
         p.isUnderwater = p.isPlayerDead = false;
         p.health = 100;
-        Plugin.ChannelThreat.Value = Plugin.DredgerHearsTanks.Value = Plugin.DredgerKillable.Value = true;
+        Plugin.ChannelThreat.Value = Plugin.DredgerHearsTanks.Value = Plugin.DredgerKillable.Value = Plugin.DredgerInside.Value = true;
     }
 }
 
@@ -72,7 +72,7 @@ public class DredgerTests : System.IDisposable
     /// </summary>
     static DredgerAI Spawned(float fromHigh, bool diver = false)
     {
-        Plugin.ChannelThreat.Value = false;
+        Plugin.ChannelThreat.Value = Plugin.DredgerInside.Value = false;
         Bay.At(fromHigh);
         foreach (var old in DredgerAI.All.ToArray()) Object.DestroyImmediate(old.gameObject);
         if (diver) { Bay.Dive(Channel.Den + Vector3.left * 3f); Frames.Step(); }
