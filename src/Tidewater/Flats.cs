@@ -89,7 +89,11 @@ internal class Flats : MonoBehaviour
 
     private static void SpawnScrap(Item item, Site s, System.Random rng)
     {
-        var go = Instantiate(item.spawnPrefab, s.At, Quaternion.Euler(0f, s.Yaw, 0f), RoundManager.Instance.spawnedScrapContainer);
+        var turn = Quaternion.Euler(0f, s.Yaw, 0f);
+        // Beside the hull for a wreck, on the ground there; on the pool for a tide pool. Never inside the marker.
+        var at = s.Kind == 0 ? s.At + turn * Vector3.right * 2.5f : s.At + Vector3.up * 0.05f;
+        if (s.Kind == 0 && Physics.Raycast(at + Vector3.up * 3f, Vector3.down, out var hit, 6f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) at = hit.point;
+        var go = Instantiate(item.spawnPrefab, at, turn, RoundManager.Instance.spawnedScrapContainer);
         var g = go.GetComponent<GrabbableObject>();
         var no = go.GetComponent<NetworkObject>();
         if (g == null || no == null) { Destroy(go); return; }
@@ -118,6 +122,8 @@ internal class Flats : MonoBehaviour
             m.transform.position = s.At;
             m.transform.rotation = Quaternion.Euler(wreck ? 8f : 0f, s.Yaw, wreck ? 12f : 0f);
             m.transform.localScale = wreck ? new Vector3(2.2f, 1.2f, 6f) : new Vector3(3f, 0.05f, 3f);
+            // A pool is walked into: the cylinder's collider would scale to a 1.5 m ball.
+            if (!wreck) Destroy(m.GetComponent<Collider>());
         }
     }
 }

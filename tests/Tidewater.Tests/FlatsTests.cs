@@ -16,7 +16,10 @@ public class FlatsTests
         // A day without a king tide, whose low water lays the flats open.
         Tide.Today = Tide.Pick(1, StartOfRound.Instance.gameStats.daysSpent, 1f, 0f);
         Host.Network.AddRemoteClient(5);
+        // A map seed whose sites are wrecks and tide pools.
+        var sor = StartOfRound.Instance; int seed = sor.randomMapSeed; sor.randomMapSeed = 2;
         RoundManager.Instance.SpawnScrapInLevel();
+        sor.randomMapSeed = seed;
         Assert.Equal(Plugin.LowWaterSites.Value, Flats.Spawned.Count);
         var scrap = Flats.Spawned.Select(s => (g: s.Item1.GetComponent<GrabbableObject>(), value: s.Item2)).ToList();
         Assert.All(scrap, s => Assert.True(s.value > 0));
@@ -29,6 +32,14 @@ public class FlatsTests
         Frames.Run(3f);
         Assert.All(scrap, s => Assert.False(Floaters.IsFloating(s.g.NetworkObjectId)));
         Plugin.SeaLevelOffset.Value = 0f;
+        // Each lies by its marker, inside no marker's collider (a unit box in the marker's own frame).
+        foreach (var s in scrap)
+        {
+            var at = s.g.transform.position;
+            Assert.Contains(Flats.Current.transform.Cast<Transform>(), m => Vector3.Distance(m.position, at) < 4f);
+            Assert.DoesNotContain(Flats.Current.GetComponentsInChildren<Collider>(), c =>
+                c.transform.InverseTransformPoint(at) is var l && Mathf.Abs(l.x) < 0.5f && Mathf.Abs(l.y) < 0.5f && Mathf.Abs(l.z) < 0.5f);
+        }
         var sites = Markers();
         var sent = Host.Network.CustomMessagingManager.Sent.Last(m => m.Name == "zenlebex.tidewater.flats");
         Host.Network.RemoveRemoteClient(5);
