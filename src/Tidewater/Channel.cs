@@ -54,6 +54,8 @@ namespace Tidewater
         {
             var go = new GameObject("TidewaterChannel");
             go.transform.SetParent(host, false);
+            // A channel that is replaced is destroyed later, and its OnDestroy leaves the statics alone.
+            Built = false;
             Current = go.AddComponent<Channel>();
         }
 

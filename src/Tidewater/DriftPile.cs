@@ -41,6 +41,8 @@ namespace Tidewater
         {
             var go = new GameObject("TidewaterDriftPile");
             go.transform.SetParent(host, false);
+            // A pile that is replaced is destroyed later, and its OnDestroy leaves the statics alone.
+            Built = false; Logs = 0;
             Current = go.AddComponent<DriftPile>();
         }
 
@@ -62,10 +64,14 @@ namespace Tidewater
         }
 
         private readonly HashSet<Collider> cols = new();
+        private readonly List<Mesh> meshes = new();
+        private Material wood;
         private int _seed = 101;
 
         void OnDestroy()
         {
+            foreach (var m in meshes) Destroy(m);
+            if (wood != null) Destroy(wood);
             // Only the pile that is current clears the shared static state, so a replaced pile
             // being destroyed late leaves the new one untouched.
             if (Current == this) { Current = null; Built = false; Logs = 0; }
@@ -138,7 +144,7 @@ namespace Tidewater
 
             int room = LayerMask.NameToLayer("Room");
             if (room < 0) room = 0;
-            var wood = WoodMat();
+            wood = WoodMat();
 
             // A fixed seed gives every client the same logs, stumps and roots without any network
             // sync.
@@ -248,6 +254,7 @@ namespace Tidewater
             // Pieces with colliders taper by 30% and roots by 50%; each mesh gets its own seed,
             // which is still the same on every client.
             go.AddComponent<MeshFilter>().sharedMesh = LogMesh(rad, len, collide ? 0.30f : 0.50f, _seed++);
+            meshes.Add(go.GetComponent<MeshFilter>().sharedMesh);
             var mr = go.AddComponent<MeshRenderer>();
             if (m != null) mr.sharedMaterial = m;
 

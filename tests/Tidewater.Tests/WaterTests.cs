@@ -222,6 +222,12 @@ public class WaterTests
     public void FloaterNearThePileHeadsForItOnARisingTideAndSnags()
     {
         Clock(-210f);
+        // A pile made while the last one stands (destroyed later) builds its own logs.
+        var last = DriftPile.Current;
+        DriftPile.Create(last.transform.parent);
+        Object.Destroy(last.gameObject);
+        Frames.Run(1f);
+        Assert.Equal(16, DriftPile.ColliderIds().Count);
         float speed = Plugin.DriftSpeed.Value;
         Plugin.DriftSpeed.Value = 2f;
         var bell = Put(DriftPile.Centre + new Vector3(0f, Surface - DriftPile.Centre.y - 0.5f, 7f));
