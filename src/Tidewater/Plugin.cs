@@ -167,7 +167,7 @@ namespace Tidewater
                 int s = ES3.Load("TidewaterSalt", file, 0);
                 // Zero is the load default and means nothing is stored yet, so the first draw
                 // starts at 1 and is saved to the save file.
-                if (s == 0) { s = UnityEngine.Random.Range(1, 0x7fffffff); ES3.Save("TidewaterSalt", s, file); }
+                if (s == 0) { s = new System.Random().Next(1, 0x7fffffff); ES3.Save("TidewaterSalt", s, file); }
                 return s;
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Tidewater: salt: {e.Message}"); return 1; }

@@ -15,8 +15,9 @@ public sealed class Game
     public Game()
     {
         System.Console.SetOut(new Tee(System.Console.Out));
-        // A fixed seed: the save's salt, so the days' tides, are the same on every run.
+        // A fixed seed and the save's salt, so the days' tides are the same on every run.
         Random.InitState(7);
+        ES3.Save("TidewaterSalt", 822959691, "LCSaveFile1");
         Host.LoadPlugin();
         Plugin.Xmas.TestDate.Value = "02-01";
         Host.BuildShip();
