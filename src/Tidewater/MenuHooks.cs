@@ -203,7 +203,7 @@ internal static class MenuHooks
         var minute = NextMark(high);
         if (t == null || minute < 0) return null;
 
-        // Land a little before the extreme. Never earlier than now.
+        // Land on the extreme: the clock's minutes start at 06:00 (Tide.MinuteOf).
         const float lead = 360f;
         // Minutes span 0 to 60·numberOfHours and map linearly onto 0 to totalTime. With 18 hours
         // and totalTime 1080, minute 900 lands at globalTime 540.
@@ -211,8 +211,7 @@ internal static class MenuHooks
         target = Mathf.Min(target, t.globalTimeAtEndOfDay);
 
         var dt = target - t.globalTime;
-        // If the mark is less than 360 minutes away, the target is at or before now and nothing
-        // happens.
+        // NextMark gives a mark at least a minute ahead, so the clock only moves on.
         if (dt <= 0.01f) return null;
         t.globalTime = target;
         t.timeUntilDeadline -= dt;        // the deadline moves with the clock
