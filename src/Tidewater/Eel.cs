@@ -75,6 +75,7 @@ namespace Tidewater
             if (!Channel.Built || Channel.Cells == 0 || !Plugin.ChannelThreat.Value)
             {
                 if (view != null) view.gameObject.SetActive(false);
+                if (wake != null) wake.gameObject.SetActive(false);
                 return;
             }
             // The first frame with a built channel places the eel at the den; netPos is seeded too

@@ -490,9 +490,11 @@ namespace Tidewater
         private class LightKeep
         {
             public float temp, inten;
+            public bool useTemp;
             public Color col;
             public float wroteTemp = float.NaN, wroteInten = float.NaN;
             public Color wroteCol = new Color(-1f, 0, 0);
+            public bool? wroteUse;
         }
         private readonly Dictionary<Light, LightKeep> lights = new Dictionary<Light, LightKeep>();
 
@@ -753,6 +755,7 @@ namespace Tidewater
                 if (!Mathf.Approximately(l.colorTemperature, keep.wroteTemp)) keep.temp = l.colorTemperature;
                 if (!Mathf.Approximately(l.intensity, keep.wroteInten)) keep.inten = l.intensity;
                 if (l.color != keep.wroteCol) keep.col = l.color;
+                if (l.useColorTemperature != keep.wroteUse) keep.useTemp = l.useColorTemperature;
                 // Lights whose name contains "Indirect" get the smaller temperature boost; all the
                 // rest count as sunlight.
                 bool sun = l.name.IndexOf("Indirect", StringComparison.OrdinalIgnoreCase) < 0;
@@ -766,6 +769,7 @@ namespace Tidewater
                 }
                 else
                 {
+                    l.useColorTemperature = keep.useTemp;
                     l.colorTemperature = keep.temp;
                     l.color = keep.col;
                     l.intensity = keep.inten;
@@ -773,6 +777,7 @@ namespace Tidewater
                 keep.wroteTemp = l.colorTemperature;
                 keep.wroteInten = l.intensity;
                 keep.wroteCol = l.color;
+                keep.wroteUse = l.useColorTemperature;
             }
         }
 
@@ -781,6 +786,7 @@ namespace Tidewater
             foreach (var kv in lights)
             {
                 if (kv.Key == null) continue;
+                kv.Key.useColorTemperature = kv.Value.useTemp;
                 kv.Key.colorTemperature = kv.Value.temp;
                 kv.Key.color = kv.Value.col;
                 kv.Key.intensity = kv.Value.inten;

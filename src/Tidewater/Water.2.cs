@@ -261,9 +261,9 @@ namespace Tidewater
         /// </summary>
         void TryFindInside()
         {
-            // Runs every frame until it succeeds, and never again once the interior water exists
-            // or interior flooding is switched off.
-            if (haveInside || !Plugin.FloodInterior.Value) return;
+            // Runs every frame until it succeeds, and never again once the interior water exists,
+            // or the headland is found while interior flooding is switched off.
+            if (haveInside || !Plugin.FloodInterior.Value && headland != Vector3.zero) return;
             if (RoundManager.Instance == null || !RoundManager.Instance.dungeonCompletedGenerating) return;
 
             var teleports = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>();
@@ -281,6 +281,7 @@ namespace Tidewater
 
             // The headland: the main entrance's own position.
             headland = main.transform.position;
+            if (!Plugin.FloodInterior.Value) return;
 
             var flood = FloodSource();
             if (flood == null) return;

@@ -142,6 +142,7 @@ internal static class DredgerSpawn
     private static List<Vector3> SiltTraps()
     {
         var found = new List<Vector3>();
+        var pivots = new List<Vector3>();
         // With no StartOfRound the ray hits every layer.
         int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
 
@@ -159,7 +160,7 @@ internal static class DredgerSpawn
             }
 
             // A trap within 1 m of one already found is the same pond.
-            if (found.Exists(p => (p - t.position).sqrMagnitude < 1f))
+            if (pivots.Exists(p => (p - t.position).sqrMagnitude < 1f))
             {
                 continue;
             }
@@ -190,6 +191,7 @@ internal static class DredgerSpawn
             }
 
             found.Add(at);
+            pivots.Add(t.position);
         }
 
         return found;

@@ -157,7 +157,8 @@ public class DredgerView : MonoBehaviour
         var dt = Mathf.Max(Time.deltaTime, 0.0001f);
         var st = ai.State;
         var dead = ai.isEnemyDead || deadT >= 0f;
-        if (deadT >= 0f) deadT += dt;
+        // Dead without Died() (as a client may be), the roll starts now.
+        if (dead) deadT = Mathf.Max(deadT, 0f) + dt;
 
         if (st != lastState) { OnState(lastState, st); lastState = st; }
 
