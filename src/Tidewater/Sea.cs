@@ -986,9 +986,11 @@ namespace Tidewater
                 // A mean free path that differs from the last one written here means the weather
                 // has set a new value, which becomes the new base; this keeps the thinning from
                 // being applied again on top of itself.
-                if (!localFogs.TryGetValue(fog, out var keep) || Mathf.Abs(mfp - keep.wrote) > 0.01f)
+                // The albedo is the one kept before, since ours is on the fog now.
+                bool known = localFogs.TryGetValue(fog, out var keep);
+                if (!known || Mathf.Abs(mfp - keep.wrote) > 0.01f)
                 {
-                    keep = (mfp, fog.parameters.albedo, 0f);
+                    keep = (mfp, known ? keep.albedo : fog.parameters.albedo, 0f);
                     Plugin.Log.LogInfo($"Tidewater: local fog '{fog.name}' mfp {mfp:F1} m, albedo {fog.parameters.albedo}: x{mul:F2} (time of day x{ThinMul:F2}) and cold while on the moon");
                 }
                 if (On)

@@ -285,6 +285,15 @@ public class WaterTests
             Assert.Equal(400f, lamp.intensity);
         }
         finally { Daylight.TestHour = float.NaN; }
+        // The weather sets a new distance on the local fog while on the moon; take-off gives back its own colour.
+        Host.TakeOff();
+        var fog = Object.FindObjectsOfType<UnityEngine.Rendering.HighDefinition.LocalVolumetricFog>().Single();
+        var albedo = fog.parameters.albedo;
+        Clock(0f);
+        fog.parameters.meanFreePath = 25f;
+        Frames.Run(1f);
+        Host.TakeOff();
+        Assert.Equal(albedo, fog.parameters.albedo);
     }
 
     [Fact]
