@@ -46,6 +46,7 @@ internal static class MenuHooks
         // The labels and the values array go by index, so the two must stay in the same order.
         MenuApi.Choice(tab, "Sea level offset", new[] { "0 m", "+1 m", "+2 m", "-1 m" },
             i => SetOffset(new[] { 0f, 1f, 2f, -1f }[i]),
+            enabled: () => Plugin.Xmas.IsClient ? "the host decides" : null,
             tooltip: "Debug > SeaLevelOffset, testing: raises every water level, for everyone");
 
         HolidayShared.HolidayMenu.Register(tab, Plugin.Xmas);
@@ -126,7 +127,7 @@ internal static class MenuHooks
         var s = StartOfRound.Instance;
         if (s == null || Me == null) return "not in a game";
         if (Water.Current == null || s.inShipPhase || RoundManager.Instance == null) return "land on Tidewater first";
-        return null;
+        return Net.IsHost ? null : "the host decides";
     }
 
     // The deep channel's own Dredger, spawned at the channel's den.

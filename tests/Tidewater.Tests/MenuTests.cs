@@ -34,6 +34,9 @@ public class MenuTests
             Frames.Step();
             Assert.Equal(1f, Net.SeaOffset);
             Assert.Equal(before + 1f, Water.OutsideSurface, 3);
+            // The rows that act for everyone are the host's.
+            Assert.Equal("the host decides", MenuApi.Invoke(Tab, "Sea level offset", 2));
+            Assert.Equal("the host decides", MenuApi.Invoke(Tab, "Tide: skip to next low water"));
         });
         TimeOfDay.Instance.currentDayTimeStarted = true;
     }
