@@ -59,7 +59,7 @@ namespace Tidewater.Dredger
         private float nextPlan;
         private float nextPatrolPick;
         private readonly List<Vector3> route = new List<Vector3>();
-        private NavMeshPath path1;
+        private NavMeshPath navPath;
         private float yaw;
         private float speed;
         private float circleTurn = 1f;
@@ -78,7 +78,7 @@ namespace Tidewater.Dredger
         internal bool Stunned => stunNormalizedTimer > 0f;
 
         /// <summary>Drawing, between 1.5 s and 4.5 s into the state: the time in which it pulls toward its mouth.</summary>
-        internal bool Pulling => !isEnemyDead && !Stunned && State == SDraw && InState >= 1.5f && InState < 4.5f;
+        internal bool Pulling => !isEnemyDead && !Stunned && State == SDraw && InState >= DredgerRules.DrawWindup && InState < DredgerRules.DrawWindup + DredgerRules.DrawTime;
 
         public override void Start()
         {
@@ -208,7 +208,7 @@ namespace Tidewater.Dredger
             float minute = Tide.MinuteOf(tod.normalizedTimeOfDay, tod.numberOfHours);
             // Current surface plus the tide's coming change. For example, surface 3.0 with tide
             // 1.2 now and 0.7 in twenty minutes gives 2.5.
-            return now + Tide.HeightAtMinute(Tide.Today, minute + 20f) - Tide.HeightNow();
+            return now + Tide.HeightAtMinute(Tide.Today, minute + DredgerRules.HomeLookMinutes) - Tide.HeightNow();
         }
 
         /// <summary>First geometry under this point.</summary>
@@ -242,7 +242,7 @@ namespace Tidewater.Dredger
             // can head home before the water leaves.
             float depthSoon = DredgerRules.Depth(SurfaceSoon(), floor);
             // Within 2 m horizontally counts as at the den.
-            bool atDen = Flat(transform.position - Den) < 2f;
+            bool atDen = Flat(transform.position - Den) < DredgerRules.DenRadius;
             var next = DredgerRules.NextLeash(leash, depthNow, depthSoon, atDen);
 
             // Once stranded, it takes the spot where it lay as its new den instead of going back
@@ -280,7 +280,7 @@ namespace Tidewater.Dredger
             nextPlan = 0f;
             // The lunge budget is distance, 1 m of travel, because Move takes each step's length
             // off it.
-            if (s == SBite) lungeLeft = 1f;
+            if (s == SBite) lungeLeft = DredgerRules.LungeDistance;
             if (s == SCircle) circleTurn = rng.Next(2) == 0 ? 1f : -1f;
             SwitchToBehaviourState(s);
             // Setting ShownState here keeps the owner's Update from stamping the change a second
@@ -292,7 +292,7 @@ namespace Tidewater.Dredger
         private void Resume()
         {
             // A noise heard within the last 8 s sends it back to tracking instead of its routine.
-            if (Time.time - lastNoise < 8f) { Enter(STrack); return; }
+            if (Time.time - lastNoise < DredgerRules.TrackGiveUp) { Enter(STrack); return; }
             Enter(leash == Leash.Homing ? SHoming : SPatrol);
         }
 
@@ -309,13 +309,13 @@ namespace Tidewater.Dredger
                     break;
 
                 case SListen:
-                    if (t >= 0.6f) Enter(STrack);
+                    if (t >= DredgerRules.ListenTime) Enter(STrack);
                     break;
 
                 case STrack:
-                    if (Time.time - lastNoise > 8f) { Resume(); break; }
+                    if (Time.time - lastNoise > DredgerRules.TrackGiveUp) { Resume(); break; }
                     // The mouth within 7 m of the noise, measured flat, starts the draw.
-                    if (Flat(noiseAt - MouthPos) <= 7f) { Enter(SDraw); break; }
+                    if (Flat(noiseAt - MouthPos) <= DredgerRules.DrawStart) { Enter(SDraw); break; }
                     // It re-plans once a second, or as soon as the noise has moved over 1.5 m from
                     // the last goal.
                     if (Time.time >= nextPlan || Flat(routeGoal - noiseAt) > 1.5f) Plan(noiseAt, 1f);
@@ -331,7 +331,7 @@ namespace Tidewater.Dredger
                     break;
 
                 case SCircle:
-                    if (t >= 6f) Resume();
+                    if (t >= DredgerRules.CircleTime) Resume();
                     break;
 
                 case SHoming:
@@ -392,10 +392,10 @@ namespace Tidewater.Dredger
             // Inside, a NavMesh path, every stretch of which must sit at a depth it likes.
             if (!NavMesh.SamplePosition(transform.position, out var here, 5f, NavMesh.AllAreas)) return false;
             if (!NavMesh.SamplePosition(to, out var there, 5f, NavMesh.AllAreas)) return false;
-            if (path1 == null) path1 = new NavMeshPath();
-            if (!NavMesh.CalculatePath(here.position, there.position, NavMesh.AllAreas, path1)) return false;
-            if (path1.status != NavMeshPathStatus.PathComplete) return false;
-            var c = path1.corners;
+            if (navPath == null) navPath = new NavMeshPath();
+            if (!NavMesh.CalculatePath(here.position, there.position, NavMesh.AllAreas, navPath)) return false;
+            if (navPath.status != NavMeshPathStatus.PathComplete) return false;
+            var c = navPath.corners;
             for (int i = 1; i < c.Length; i++)
             {
                 // Legs are checked at steps of at most 1.5 m. A 4 m leg is tested at 1.33, 2.67
@@ -437,18 +437,18 @@ namespace Tidewater.Dredger
                     if (!float.IsNaN(floor)) pos.y = Mathf.MoveTowards(pos.y, floor + 0.2f, dt * 2f);
                     transform.position = pos;
                     return;
-                case SPatrol: speed0 = 1.5f; break;
-                case STrack: speed0 = 2.6f; break;
-                case SHoming: speed0 = 2.6f; break;
+                case SPatrol: speed0 = DredgerRules.PatrolSpeed; break;
+                case STrack: speed0 = DredgerRules.TrackSpeed; break;
+                case SHoming: speed0 = DredgerRules.HomingSpeed; break;
                 // Listen and Draw turn toward the noise. "full" keeps a big heading error from
                 // cutting their speed.
                 case SListen: speed0 = 0f; direct = noiseAt; full = true; break;
                 // Draw creeps forward only once pulling begins at 1.5 s.
-                case SDraw: speed0 = InState >= 1.5f ? 0.5f : 0f; direct = noiseAt; full = true; break;
+                case SDraw: speed0 = InState >= DredgerRules.DrawWindup ? DredgerRules.DrawCreep : 0f; direct = noiseAt; full = true; break;
                 // Bite has no target and skips the turn below, so the lunge goes straight along
                 // its heading.
-                case SBite: speed0 = 6f; full = true; break;
-                case SCircle: speed0 = 2f; break;
+                case SBite: speed0 = DredgerRules.LungeSpeed; full = true; break;
+                case SCircle: speed0 = DredgerRules.CircleSpeed; break;
             }
 
             // Where it is going, and where it should be facing.
@@ -469,7 +469,7 @@ namespace Tidewater.Dredger
             {
                 float want = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
                 err = Mathf.Abs(Mathf.DeltaAngle(yaw, want));
-                yaw = Mathf.MoveTowardsAngle(yaw, want, 90f * dt);
+                yaw = Mathf.MoveTowardsAngle(yaw, want, DredgerRules.TurnRate * dt);
             }
             // Speed scales with the cosine of the heading error, clamped at 0.25. At 60 degrees
             // off it goes at half speed.
@@ -584,8 +584,8 @@ namespace Tidewater.Dredger
             if (s == SBite || s == SCircle) return;
             float surf = Surface();
             // Buried, it bites from just above the den rather than from the mouth.
-            var ear = s == SBuried ? Den + Vector3.up * 0.2f : MouthPos;
-            float range = s == SStranded ? 1.5f : s == SBuried ? 1.2f : 1.1f;
+            var mouth = s == SBuried ? Den + Vector3.up * 0.2f : MouthPos;
+            float range = s == SStranded ? DredgerRules.StrandedBiteReach : s == SBuried ? DredgerRules.BuriedBiteReach : DredgerRules.BiteReach;
             for (int p = 0; p < sr.allPlayerScripts.Length; p++)
             {
                 var ply = sr.allPlayerScripts[p];
@@ -596,13 +596,13 @@ namespace Tidewater.Dredger
                 // Buried and stranded bite players whether or not they are underwater. Otherwise a
                 // player must be at least 0.2 m below the surface.
                 if (s != SStranded && s != SBuried && !wet) continue;
-                if (DredgerRules.ToPlayer(ear.x, ear.y, ear.z, pos.x, pos.y, pos.z) > range) continue;
+                if (DredgerRules.ToPlayer(mouth.x, mouth.y, mouth.z, pos.x, pos.y, pos.z) > range) continue;
                 if (!bites.CanBite(p, Time.time)) continue;
                 bites.Bit(p, Time.time);
 
                 bool buried = s == SBuried;
                 // A buried bite does a fixed 20 damage and costs no breath.
-                int dmg = buried ? 20 : Mathf.Max(0, Plugin.DredgerBite.Value);
+                int dmg = buried ? DredgerRules.BuriedBiteDamage : Mathf.Max(0, Plugin.DredgerBite.Value);
                 float breath = buried ? 0f : Mathf.Max(0f, Plugin.DredgerBreathCost.Value);
                 Plugin.Log.LogInfo($"Tidewater: Dredger bites player {p} ({StateNames[s]}, {dmg} damage, {breath:F1} s of breath)");
                 DredgerNet.SendBite(this, p, dmg, breath, buried);

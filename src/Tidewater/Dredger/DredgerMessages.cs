@@ -171,5 +171,5 @@ internal static class DredgerNoise
     }
 
     /// <summary>An air tank's regulator, heard up close.</summary>
-    internal static void Regulator(Vector3 head, bool inside) { Make(NoiseKind.Regulator, head, 8f, inside); }
+    internal static void Regulator(Vector3 head, bool inside) { Make(NoiseKind.Regulator, head, DredgerRules.RegulatorRange, inside); }
 }

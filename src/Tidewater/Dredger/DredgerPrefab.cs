@@ -106,10 +106,10 @@ internal static class DredgerPrefab
         agent.updatePosition = false; agent.updateRotation = false; agent.enabled = false;
 
         var voice = AddSource(prefab, 20f);
-        var eyes = AddSource(prefab, 15f);
+        var sfx = AddSource(prefab, 15f);
 
         var ai = prefab.AddComponent<DredgerAI>();
-        ai.creatureVoice = voice; ai.creatureSFX = eyes;
+        ai.creatureVoice = voice; ai.creatureSFX = sfx;
         // If there is no Mouth bone, the model root is used.
         ai.eye = FindDeep(model.transform, "Mouth") ?? model.transform;
         ai.enemyHP = 6;
@@ -245,9 +245,9 @@ internal static class DredgerPrefab
             // Without the HDRP/Lit shader, nothing is painted and the next call tries again.
             if (shader == null) return;
             _standInMat = new Material(shader) { name = "DredgerStandIn" };
-            var mat = new Color(0.169f, 0.149f, 0.125f);
-            _standInMat.SetColor("_BaseColor", mat);   // HDRP's colour property is _BaseColor, not the legacy _Color
-            _standInMat.color = mat;
+            var colour = new Color(0.169f, 0.149f, 0.125f);
+            _standInMat.SetColor("_BaseColor", colour);   // HDRP's colour property is _BaseColor, not the legacy _Color
+            _standInMat.color = colour;
             if (_standInMat.HasProperty("_Smoothness")) _standInMat.SetFloat("_Smoothness", .7f);
         }
         foreach (var mr in model.GetComponentsInChildren<MeshRenderer>(true)) mr.sharedMaterial = _standInMat;
@@ -257,7 +257,7 @@ internal static class DredgerPrefab
     {
         var s = go.AddComponent<AudioSource>();
         // The source is fully 3D with linear rolloff, so it is silent past its range: 20 for the
-        // voice and 15 for the eyes.
+        // voice and 15 for the creature sounds.
         s.playOnAwake = false; s.spatialBlend = 1f;
         s.rolloffMode = AudioRolloffMode.Linear; s.minDistance = 2f; s.maxDistance = range;
         s.dopplerLevel = 0f;

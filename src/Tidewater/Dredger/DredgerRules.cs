@@ -166,7 +166,7 @@ internal static class DredgerRules
         float floor = floorY + 0.4f;
         float rideSurface = surfaceY - 0.5f;
         // A NaN ceiling means there is none. Otherwise it rides 0.35 m under the ceiling.
-        float ride = !float.IsNaN(ceilingY) ? Math.Min(rideSurface, ceilingY - RegulatorLoud) : rideSurface;
+        float ride = !float.IsNaN(ceilingY) ? Math.Min(rideSurface, ceilingY - 0.35f) : rideSurface;
         return float.IsNaN(ride) || ride < floor ? floor : Math.Min(ride, Math.Max(floor, want));
     }
 

@@ -148,16 +148,16 @@ internal static class DredgerSwim
         // Breath comes from the worn tank while breathing from it, otherwise from the drowning timer.
         AirTank.TankItem tank = AirTank.TankAir.Worn;
         // The tank only pays while the player is breathing from a worn tank.
-        bool real = AirTank.TankAir.Breathing && tank != null;
+        bool fromTank = AirTank.TankAir.Breathing && tank != null;
 
         // Breath is only lost with the head under or on the tank.
         if (breath > 0f && (AirTank.TankAir.HeadUnder || AirTank.TankAir.Breathing))
         {
             StartOfRound sor = StartOfRound.Instance;
             DredgerRules.Breath(
-                sor != null ? sor.drowningTimer : 1f, real ? tank.Air : 0f, Mathf.Max(1f, Plugin.TankSeconds.Value), real, breath,
+                sor != null ? sor.drowningTimer : 1f, fromTank ? tank.Air : 0f, Mathf.Max(1f, Plugin.TankSeconds.Value), fromTank, breath,
                 out float timer, out float air);
-            if (real)
+            if (fromTank)
             {
                 tank.Air = air;
             }

@@ -181,27 +181,27 @@ public class DredgerView : MonoBehaviour
 
         // Raw state numbers. State 0 is passed to Pose and Glow as buried, and state 8 is passed
         // to Pose as stranded.
-        var dolphin = st == 0;
-        var hunting = st == 8;
+        var buried = st == DredgerAI.SBuried;
+        var stranded = st == DredgerAI.SStranded;
         // Wave strength. For example, 3 m/s smoothed speed gives 2, clamped to 0.25..3.
-        var swim = dolphin || dead ? 0f : hunting ? 3.5f : Mathf.Clamp(shownSpeed / 1.5f, 0.25f, 3f);
+        var swim = buried || dead ? 0f : stranded ? 3.5f : Mathf.Clamp(shownSpeed / 1.5f, 0.25f, 3f);
         // Radians per second. For example, swim 2 gives 2.2 + 4.8 = 7.0.
-        phase += dt * (dolphin ? 0.6f : 2.2f + 2.4f * swim);
+        phase += dt * (buried ? 0.6f : 2.2f + 2.4f * swim);
 
         // 0..1, how far the mouth should be open.
         var target = 0f;
         if (!dead && !ai.Stunned)
         {
-            if (st == (int)DredgerState.OpenMouth) target = Mathf.Clamp01(ai.InState / 1.5f);
+            if (st == (int)DredgerState.OpenMouth) target = Mathf.Clamp01(ai.InState / DredgerRules.DrawWindup);
             // && binds tighter than ||: fully open in MouthClosing or in the first 0.18 s of a
             // snap.
             if (st == (int)DredgerState.MouthClosing || snapT >= 0f && snapT < 0.18f) target = 1f;
-            if (hunting) target = Mathf.Max(target, 0.25f + 0.25f * Mathf.Sin(phase * 1.3f));
+            if (stranded) target = Mathf.Max(target, 0.25f + 0.25f * Mathf.Sin(phase * 1.3f));
         }
         if (snapT >= 0f)
         {
             snapT += dt;
-            // This runs after the checks above, so it shuts the mouth even against the hunting
+            // This runs after the checks above, so it shuts the mouth even against the stranded
             // gape. The snap ends at 0.6 s.
             if (snapT > 0.18f && snapT < 0.4f) target = 0f;
             if (snapT > 0.6f) snapT = -1f;
@@ -209,9 +209,9 @@ public class DredgerView : MonoBehaviour
         // Shuts at 6 per second, about 0.17 s from fully open. Opens at 2.5 per second, 0.4 s.
         gape = Mathf.MoveTowards(gape, target, dt * (target < gape ? 6f : 2.5f));
 
-        Pose(swim, dolphin, hunting, dead, dt);
-        Glow(st, dolphin, dead, dt);
-        Sounds(st, dolphin, hunting, dead);
+        Pose(swim, buried, stranded, dead, dt);
+        Glow(st, buried, dead, dt);
+        Sounds(st, buried, stranded, dead);
         Bubbles(st, dead);
 
         if (hitT >= 0f) { hitT += dt; if (hitT > 0.5f) hitT = -1f; }
@@ -296,7 +296,7 @@ public class DredgerView : MonoBehaviour
     private void Glow(int st, bool buried, bool dead, float dt)
     {
         // Fades from full to nothing in one second.
-        flare = Mathf.MoveTowards(flare, 0f, dt / 1f);
+        flare = Mathf.MoveTowards(flare, 0f, dt / DredgerRules.FlareTime);
         if (!hasEmission || skin == null) return;
         // Scale on Pit: 0.5 idle, 2 with the mouth open, and up to 4 right after a chase starts.
         var k = dead ? 0f : buried ? 0f : 0.5f;
@@ -319,7 +319,7 @@ public class DredgerView : MonoBehaviour
 
         if (dead) { Loop(null, 0f, 0f); return; }
         if (buried) { Loop(silt, 0.55f, 6f); }
-        else if (st == (int)DredgerState.OpenMouth && ai.InState >= 1.5f) Loop(rush, 0.9f, 12f);
+        else if (st == (int)DredgerState.OpenMouth && ai.InState >= DredgerRules.DrawWindup) Loop(rush, 0.9f, 12f);
         else Loop(null, 0f, 0f);
 
         if (st == (int)DredgerState.Telegraph || st == (int)DredgerState.Chase)
