@@ -254,7 +254,7 @@ namespace Tidewater
             // The fixed seed makes the ripple map the same on every run and on every thread, so
             // the worker's pixels and a main-thread rebuild agree.
             var random = new System.Random(7);
-            const float A = 41f / 4f, B = 41f / 1.1f;
+            const float A = RippleTile / 4f, B = RippleTile / 1.1f;
             var couplets = new List<(int fx, int fy, float scale, float phase)>();
             while (couplets.Count < 48)
             {
@@ -281,8 +281,8 @@ namespace Tidewater
                 patch[i] = (random.Next(-3, 4), random.Next(1, 4) * (random.Next(2) * 2 - 1),
                             (float)(random.NextDouble() * 6.283));
             const float magnitude = 0.0023560976f;
-            var cell = new float[n * n];
-            var cellV = new float[n * n];
+            var du = new float[n * n];
+            var dv = new float[n * n];
             var cos = new float[RippleSize];
             for (int i = 0; i < cos.Length; i++) cos[i] = Mathf.Cos(i * 2f * Mathf.PI / cos.Length);
             for (int y = 0; y < n; y++)
@@ -310,12 +310,12 @@ namespace Tidewater
                     // The sum of six cosines lies within roughly -6 to 6; it is mapped over -2.2
                     // to 2.2 and smoothed, so the wave strength runs from 0.18 in calm patches to
                     // 1.15 in windy ones, and most pixels fall in between.
-                    float owx = Mathf.Lerp(0.18f, 1.15f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-bandMul, bandMul, wind)));
-                    cell[y * n + x] = dxm * magnitude * owx;
-                    cellV[y * n + x] = dym * magnitude * owx;
+                    float windStrength = Mathf.Lerp(0.18f, 1.15f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-bandMul, bandMul, wind)));
+                    du[y * n + x] = dxm * magnitude * windStrength;
+                    dv[y * n + x] = dym * magnitude * windStrength;
                 }
             }
-            return (cell, cellV, waves.Length);
+            return (du, dv, waves.Length);
         }
 
         // Texture construction must happen on the main thread; the pixels come from the worker when it is there.
@@ -690,9 +690,9 @@ namespace Tidewater
                     float lo = Mathf.Min(Mathf.Min(a, b), Mathf.Min(c, d));
                     float hi = Mathf.Max(Mathf.Max(a, b), Mathf.Max(c, d));
                     // Only cells between 27 m below and 7 m above zero height qualify, and the
-                    // slope limit uses the step times LocalThin (2.5); for example, with a 2 m
+                    // slope limit is 2.5 times the step; for example, with a 2 m
                     // step a cell rising more than 5 m across is left out.
-                    if (hi < -27f || lo > 7f || hi - lo > step * LocalThin) continue;
+                    if (hi < -27f || lo > 7f || hi - lo > step * 2.5f) continue;
                     // Cells are indexed on a grid of (nx - 1) columns; everything that reads them
                     // divides by nx - 1 to get x and z back.
                     shore.Add(z * (nx - 1) + x);
