@@ -50,7 +50,7 @@ internal partial class TankLocal : MonoBehaviour
         // The floor of 1 s keeps the division finite.
         var seconds = Mathf.Max(1f, Plugin.TankSeconds.Value);
         refilling = false;
-        var died = false;
+        var ranDry = false;
 
         // Only the owner drains, refills and syncs, so air is counted once.
         if (tank != null && tank.IsOwner)
@@ -74,7 +74,7 @@ internal partial class TankLocal : MonoBehaviour
                 if (tank.Air <= 0f)
                 {
                     TankAir.Breathing = false;
-                    died = true;
+                    ranDry = true;
                     TankFx.PlayLocal(TankRegistry.Sputter, 0.7f);
                     if (HUDManager.Instance != null)
                         HUDManager.Instance.DisplayTip("Air tank empty", "Hold your breath and get to the surface.", true);
@@ -94,7 +94,7 @@ internal partial class TankLocal : MonoBehaviour
         }
 
         // An emptied tank must say so even on the call where the flag drops.
-        if (died)
+        if (ranDry)
         {
             // State 2 goes out once. Resetting to 0 means the not-breathing frames that follow
             // send nothing more.

@@ -37,8 +37,7 @@ namespace Tidewater.AirTank
             Net.Send(MsgPrice, to, w => w.WriteValueSafe(Plugin.TankPrice.Value));
             foreach (var p in Remote)
             {
-                int q = p;
-                Net.Send(MsgState, to, w => { w.WriteValueSafe(q); w.WriteValueSafe((byte)1); });
+                Net.Send(MsgState, to, w => { w.WriteValueSafe(p); w.WriteValueSafe((byte)1); });
             }
             // include our own state so a late joiner sees us too
             int me = LocalIndex();
@@ -52,8 +51,8 @@ namespace Tidewater.AirTank
             int me = LocalIndex();
             if (nm == null || !nm.IsListening || me < 0) return;
             // The host doesn't message itself; it relays its own state directly to all clients.
-            if (nm.IsServer) Relay(me, state, from: 0);
-            else Net.Send(MsgState, 0, w => { w.WriteValueSafe(me); w.WriteValueSafe(state); });
+            if (nm.IsServer) Relay(me, state, from: Unity.Netcode.NetworkManager.ServerClientId);
+            else Net.Send(MsgState, Unity.Netcode.NetworkManager.ServerClientId, w => { w.WriteValueSafe(me); w.WriteValueSafe(state); });
         }
 
         static void OnState(ulong sender, Unity.Netcode.FastBufferReader r)
@@ -79,7 +78,7 @@ namespace Tidewater.AirTank
             // Client 0 is the host, and the original sender is skipped, so nobody receives its own
             // state back.
             foreach (ulong c in Unity.Netcode.NetworkManager.Singleton.ConnectedClientsIds)
-                if (c != 0 && c != from)
+                if (c != Unity.Netcode.NetworkManager.ServerClientId && c != from)
                     Net.Send(MsgState, c, w => { w.WriteValueSafe(player); w.WriteValueSafe(state); });
         }
 

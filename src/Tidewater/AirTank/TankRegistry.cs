@@ -188,10 +188,10 @@ namespace Tidewater.AirTank
             BoxCollider box = go.AddComponent<BoxCollider>();
             box.center = new Vector3(0f, -0.02f, 0f);
             box.size = new Vector3(0.3f, 0.8f, 0.3f);
-            Collider src2 = pick.GetComponent<Collider>();
+            Collider donorCollider = pick.GetComponent<Collider>();
             // The trigger setting follows the donor's collider, and is false if the donor has
             // none.
-            box.isTrigger = src2 != null && src2.isTrigger;
+            box.isTrigger = donorCollider != null && donorCollider.isTrigger;
 
             ScanNodeProperties scan = pick.GetComponentInChildren<ScanNodeProperties>(true);
             if (scan != null)
