@@ -84,8 +84,7 @@ internal static partial class Net
         _nextAsk = Time.unscaledTime + 3f;
         _asks++;
         Plugin.Log.LogInfo($"Tidewater: asking the host for today's tide (try {_asks})");
-        // 0 is NetworkManager.ServerClientId.
-        Send(MsgRequest, 0, null);
+        Send(MsgRequest, NetworkManager.ServerClientId, null);
     }
 
     static void Reset()
@@ -120,8 +119,7 @@ internal static partial class Net
             w.WriteValueSafe(t.HighMinute);
             w.WriteValueSafe(t.Range);
             w.WriteValueSafe(t.King);
-            var offset = Plugin.SeaLevelOffset.Value;
-            w.WriteValueSafe(offset);
+            w.WriteValueSafe(Plugin.SeaLevelOffset.Value);
             Plugin.Xmas?.WriteField(w);
         });
     }
@@ -170,14 +168,12 @@ internal static partial class Net
         foreach (var to in Clients())
             Send(MsgFlats, to, w =>
             {
-                var n = sites.Count;
-                w.WriteValueSafe(n);
+                w.WriteValueSafe(sites.Count);
                 foreach (var s in sites)
                 {
-                    var x = s;
-                    w.WriteValueSafe(x.Kind);
-                    w.WriteValueSafe(x.At);
-                    w.WriteValueSafe(x.Yaw);
+                    w.WriteValueSafe(s.Kind);
+                    w.WriteValueSafe(s.At);
+                    w.WriteValueSafe(s.Yaw);
                 }
             });
     }
