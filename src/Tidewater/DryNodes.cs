@@ -36,7 +36,7 @@ namespace Tidewater
             float high = Mathf.Max(2.1000001f, Tide.Today.Valid ? Tide.HighWater(Tide.Today) : 0f);
             // Line is in world y: sea datum -7 plus high water plus 0.3 m. For 2.1 m, Line is
             // -4.6.
-            Line = -7f + high + 0.3f;
+            Line = Water.Datum + high + 0.3f;
         
             var ship = StartOfRound.Instance.shipLandingPosition.position;
             var dry = rm.outsideAINodes.Where(n => n != null && n.transform.position.y >= Line)

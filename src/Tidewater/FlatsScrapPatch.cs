@@ -49,13 +49,13 @@ internal static class FlatsScrapPatch
 internal static class Floaters
 {
     // What is drifting and what has finished: host-side state only.
-    internal static readonly System.Collections.Generic.Dictionary<ulong, F> Floating = new();
+    internal static readonly System.Collections.Generic.Dictionary<ulong, Floater> Floating = new();
     /// <summary>
     /// Counts of items that settled and items that snagged. They are reset only by Clear.
     /// </summary>
     internal static int Settled, Snags;
 
-    internal class F
+    internal class Floater
     {
         public GrabbableObject Item;   // resolved on the host, where these live
         public Vector3 Pos;            // world position of the item
@@ -130,7 +130,7 @@ internal static class Floaters
             // Only items at least 0.15 m under the surface start floating, so an item resting at
             // the waterline does not float off.
             if (float.IsNaN(surface) || g.transform.position.y > surface - 0.15f) continue;
-            var f = new F { Item = g, Pos = g.transform.position, Phase = Random.value * 6.28f };
+            var f = new Floater { Item = g, Pos = g.transform.position, Phase = Random.value * 6.28f };
             float az = Random.value * 360f;
             f.Dir = Quaternion.Euler(0, az, 0) * Vector3.forward;
             Floating[g.NetworkObjectId] = f;
@@ -203,7 +203,7 @@ internal static class Floaters
     // Factory water has no definite seaward, so inside it only the wander remains.
     private static readonly Vector3 Seaward = Vector3.forward;   // +Z
 
-    private static void Drift(F f, bool inside, float slope, float dt, int mask, float surface)
+    private static void Drift(Floater f, bool inside, float slope, float dt, int mask, float surface)
     {
         float speed = Plugin.DriftSpeed.Value;
         Vector3 dir;

@@ -157,7 +157,7 @@ namespace Tidewater
                 // even though it also clears the lower thresholds.
                 if (v >= high - 0.15f) flag = "HIGH  dock and culvert under, lower floors flooded";
                 else if (v >= LowerFloorsFlood) flag = "lower floors flooding";
-                else if (v >= 0f) flag = "dock awash";
+                else if (v >= Tide.DockLevel) flag = "dock awash";
                 else if (v <= low + 0.15f) flag = "low   mudflats open, fire exits dry";
                 sb.Append($"{Clock(h * 60f),8}  {gauge} {Signed(v),7}  {flag}\n");
             }
@@ -332,12 +332,12 @@ namespace Tidewater
             // The change over the next 10 minutes sets the direction; under 1 cm counts as slack,
             // as near the top of the cosine or on the held low water.
             float rate = Tide.HeightAtMinute(t, now + 10f) - height; // per 10 in-game minutes
-            string rising = Mathf.Abs(rate) < 0.01f ? "SLACK" : (rate > 0f ? "RISING" : "FALLING");
+            string direction = Mathf.Abs(rate) < 0.01f ? "SLACK" : (rate > 0f ? "RISING" : "FALLING");
             string next;
             if (now < t.HighMinute) next = "HIGH " + Short(t.HighMinute);
             else if (now < t.HighMinute + Tide.PeriodMin / 2f) next = "LOW " + Short(t.HighMinute + Tide.PeriodMin / 2f);
             else next = "LOW TILL DARK";
-            return "TIDE " + rising + "\n" + Signed(height) + kingLine + "\n" + next;
+            return "TIDE " + direction + "\n" + Signed(height) + kingLine + "\n" + next;
         }
     }
 
@@ -372,7 +372,7 @@ namespace Tidewater
         /// </summary>
         public static float RiseWarnMinute(TideDay t)
         {
-            float cross = Tide.Crossing(t, 0f, true);
+            float cross = Tide.Crossing(t, Tide.DockLevel, true);
             // A crossing before 06:30 gives a warning minute before 06:00, which the clock never
             // passes, so that rise goes unwarned.
             return cross < 0f ? -1f : cross - Lead;
@@ -396,7 +396,7 @@ namespace Tidewater
                 _keyHigh = t.HighMinute; _keyRange = t.Range;
                 RiseMinute = RiseWarnMinute(t);
                 // A high water below the dock level gives no turn warning.
-                EbbMinute = Tide.HighWater(t) >= 0f ? t.HighMinute : -1f;
+                EbbMinute = Tide.HighWater(t) >= Tide.DockLevel ? t.HighMinute : -1f;
                 Plugin.Log.LogInfo("Tidewater: warnings at " + (RiseMinute >= 0f ? Tide.Clock(RiseMinute) : "-") + " (rising), " +
                     (EbbMinute >= 0f ? Tide.Clock(EbbMinute) : "-") + " (turning)");
             }
@@ -419,8 +419,8 @@ namespace Tidewater
             var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (p == null || p.isPlayerDead || p.isInHangarShipRoom) return;
             // Only players below the day's high water less seven metres get the text.
-            float dock = Tide.HighWater(Tide.Today) - 7f + Net.SeaOffset + (p.isInsideFactory ? Water.InsideOffset : 0f);
-            if (p.transform.position.y >= dock) return;
+            float highWaterY = Tide.HighWater(Tide.Today) + Water.Datum + Net.SeaOffset + (p.isInsideFactory ? Water.InsideOffset : 0f);
+            if (p.transform.position.y >= highWaterY) return;
             LastText = text;
             if (HUDManager.Instance != null) HUDManager.Instance.DisplayStatusEffect(text);
         }

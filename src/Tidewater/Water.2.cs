@@ -268,16 +268,16 @@ namespace Tidewater
 
             var teleports = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>();
             var main = teleports.FirstOrDefault(t => t.isEntranceToBuilding && t.entranceId == 0);
-            var fire = teleports.FirstOrDefault(t => !t.isEntranceToBuilding && t.entranceId == 0);
+            var mainInside = teleports.FirstOrDefault(t => !t.isEntranceToBuilding && t.entranceId == 0);
             // Both sides of entrance 0 are needed; until they exist this returns quietly and is
             // tried again on the next frame.
-            if (main == null || fire == null) return;
+            if (main == null || mainInside == null) return;
 
             Vector3 mainAt = main.entrancePoint != null ? main.entrancePoint.position : main.transform.position;
-            Vector3 fireAt = fire.entrancePoint != null ? fire.entrancePoint.position : fire.transform.position;
+            Vector3 insideAt = mainInside.entrancePoint != null ? mainInside.entrancePoint.position : mainInside.transform.position;
             // Vertical gap between the inside and outside ends of the main entrance, e.g. outside
             // at 2 and inside at -150 gives -152 m.
-            insideOffset = fireAt.y - mainAt.y;
+            insideOffset = insideAt.y - mainAt.y;
 
             // The headland: the main entrance's own position.
             headland = main.transform.position;
@@ -291,9 +291,9 @@ namespace Tidewater
             inside.SetParent(transform, worldPositionStays: true);
             // The horizontal position taken here stays fixed, since Update only ever changes the
             // interior water's y.
-            inside.position = fireAt;
+            inside.position = insideAt;
             haveInside = true;
-            Plugin.Log.LogInfo($"Tidewater: interior water on; main entrance outside y {mainAt.y:F1}, inside y {fireAt.y:F1}");
+            Plugin.Log.LogInfo($"Tidewater: interior water on; main entrance outside y {mainAt.y:F1}, inside y {insideAt.y:F1}");
         }
 
         void OnDestroy()
