@@ -6,22 +6,6 @@ using UnityEngine.Rendering.HighDefinition;
 
 namespace Tidewater
 {
-    // The deep channel outside the building: a grid of ground heights scanned by raycasts,
-    // and the deep cells joined to the fire exit, widened at their mouth into the sea rows.
-    internal partial class Channel : MonoBehaviour
-    {
-        public static void Window(TideDay t, out float from, out float to)
-        {
-            // Both ends are searched between minute 360 and 1440, which is 06:00 to midnight, at
-            // the same -0.55 m level as InWindow.
-            from = Tide.Crossing(t, -0.55f, true, 360f, 1440f);
-            to = Tide.Crossing(t, -0.55f, false, 360f, 1440f);
-        }
-
-        // the day's danger: in the window, in the channel, under water of real depth
-        public static bool Danger(Vector3 world) => Built && Plugin.ChannelThreat.Value && InWindow() && InChannel(world) && DepthAt(world) >= SwimDepth;
-    }
-
     // Scales the kit's lamp lights and glowing materials, and the sun and fog multipliers,
     // by the hour of the day and the water outside.
     internal class Daylight : MonoBehaviour
@@ -98,10 +82,10 @@ namespace Tidewater
             float late = Smooth((v - 14.75f) / 1f) * (1f - Smooth((v - 17.5f) / 1f)); // 14:45-18:30
             float dusk = Smooth((v - 17.75f) / 1.25f);          // 17:45-19:00
             // how much water is outside the building (NaN where there is none)
-            float inside = Water.OutsideSurface;
+            float outside = Water.OutsideSurface;
             // The high value rises from 0 at a surface of -6 m to 1 at -4.8 m. It only chooses
             // between 0.5 and 0.4 for the fog multiplier at dusk.
-            float high = float.IsNaN(inside) ? 0f : Smooth((inside - -6f) / 1.2f);
+            float high = float.IsNaN(outside) ? 0f : Smooth((outside - -6f) / 1.2f);
             if (dressed)
             {
                 Sea.SunMul = Mathf.Lerp(1f, 0.7f, mist) * Mathf.Lerp(1f, 1.25f, late);
