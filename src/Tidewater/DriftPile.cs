@@ -16,7 +16,7 @@ namespace Tidewater
         public static Vector3 Centre;
         public static int Logs;
         public static string Info = "";
-        private const float Level = 0.4f;
+        private const float EndFraction = 0.4f;
         private const float SnagReach = 1.1f;
         private const bool AddWeed = false;
 
@@ -167,17 +167,17 @@ namespace Tidewater
                 var mid = c + off;
                 // The ends are sampled 0.4 of the length from the middle, so the ground under them
                 // sets the tilt.
-                var beached = Rest(mid - lx * len * Level, c.y);
-                var beachedB = Rest(mid + lx * len * Level, c.y);
-                var buoyancy = Rest(mid, c.y);
+                var endA = Rest(mid - lx * len * EndFraction, c.y);
+                var endB = Rest(mid + lx * len * EndFraction, c.y);
+                var midY = Rest(mid, c.y);
                 // Tilt follows the slope between the two end samples, capped at 14 degrees either
                 // way.
-                var tilt = Mathf.Clamp(Mathf.Atan2(beachedB - beached, len * 0.8f) * Mathf.Rad2Deg, -14, 14);
+                var tilt = Mathf.Clamp(Mathf.Atan2(endB - endA, len * 0.8f) * Mathf.Rad2Deg, -14, 14);
                 // The log rests on the higher of the mid sample and the ends' average, raised by
                 // 0.8 of its radius so it sits partly sunk.
-                var ridest = Mathf.Max(buoyancy, (beached + beachedB) * 0.5f) + rad * 0.8f;
+                var restY = Mathf.Max(midY, (endA + endB) * 0.5f) + rad * 0.8f;
                 var dir = (lx * Mathf.Cos(tilt * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(tilt * Mathf.Deg2Rad)).normalized;
-                Piece($"Log{i}", new Vector3(mid.x, ridest, mid.z),
+                Piece($"Log{i}", new Vector3(mid.x, restY, mid.z),
                     dir, rad, len, wood, room, R(0, 360), true);
                 // Syncs transforms so that later Rest raycasts can hit logs already placed and
                 // stack onto them.
@@ -189,13 +189,13 @@ namespace Tidewater
             {
                 float yaw = R(0, 360);
                 var dir = Quaternion.Euler(0, yaw, 0) * Vector3.right;
-                var x = c + new Vector3(n == 0 ? -4.2f : 3.9f, 0, R(-1.8f, 1.8f));
+                var foot = c + new Vector3(n == 0 ? -4.2f : 3.9f, 0, R(-1.8f, 1.8f));
                 float sr = R(0.34f, 0.44f);
                 // Stump height is at least SnagReach, so a stump always reaches the Touching
                 // sphere radius.
                 float sh = R(SnagReach, 1.5f);
-                float buoyancy = Rest(x, c.y) + sr * 0.85f;
-                var centre = new Vector3(x.x, buoyancy, x.z);
+                float centreY = Rest(foot, c.y) + sr * 0.85f;
+                var centre = new Vector3(foot.x, centreY, foot.z);
                 Piece($"Stump{n}", centre, dir,
                     sr, sh, wood, room, R(0, 360), true);
                 var roots = centre + dir * sh * 0.5f;
@@ -214,17 +214,16 @@ namespace Tidewater
             if (weed != null)
                 for (int w = 0; w < 9; w++)
                 {
-                    // Nine tufts about 40 degrees apart, using the CatchRadius value as the angle
-                    // step.
-                    float yaw = w * CatchRadius + R(-15f, 15f);
-                    var p = c + Quaternion.Euler(0, yaw, 0) * new Vector3(R(2.2f, 4.6f), 0, 0) * 1.0f;
+                    // Nine tufts about 40 degrees apart.
+                    float yaw = w * 40f + R(-15f, 15f);
+                    var p = c + Quaternion.Euler(0, yaw, 0) * new Vector3(R(2.2f, 4.6f), 0, 0);
                     p.z = c.z + (p.z - c.z) * 0.55f;
                     Weed(p, R(1.2f, 2.6f), R(0, 360), weed);
                 }
 
             Built = true;
             // Height is reported relative to -7, so ground at -7.5 shows as -0.5 m.
-            Info = $"at {c} (design y {16f - c.z:F0}, ground {c.y - -7f:+0.0;-0.0} m), {Logs} logs, {cols.Count} colliders, wood '{wood?.name}'";
+            Info = $"at {c} (design y {16f - c.z:F0}, ground {c.y - Water.Datum:+0.0;-0.0} m), {Logs} logs, {cols.Count} colliders, wood '{wood?.name}'";
             Plugin.Log.LogInfo("Tidewater: driftwood pile " + Info);
         }
 

@@ -111,9 +111,9 @@ namespace Tidewater
             at = p != null ? p.transform.position : Vector3.zero;
             if (p == null || !p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory || p.isInHangarShipRoom || p.isInElevator) return false;
             float sy = Water.OutsideSurface;
-            // Reuses PatrolSpeed as a depth: a player must be at least 1.3 m below the surface to
+            // A player must be at least 1.3 m below the surface to
             // count as swimming, so someone wading at the edge is ignored.
-            if (float.IsNaN(sy) || sy - at.y < PatrolSpeed) return false;
+            if (float.IsNaN(sy) || sy - at.y < 1.3f) return false;
             return Channel.Danger(at);
         }
 
@@ -197,7 +197,7 @@ namespace Tidewater
                         goal = Channel.RandomPoint(rnd);
                         // Up to six retries for a retreat point at least 12 m away on the flat;
                         // after that the last pick is kept even if it is nearer.
-                        for (int i = 0; i < 6 && Flat(goal - from) < BackOff + 4f; i++) goal = Channel.RandomPoint(rnd);
+                        for (int i = 0; i < 6 && Flat(goal - from) < 12f; i++) goal = Channel.RandomPoint(rnd);
                         Target = ulong.MaxValue; Set(St.Retreat);
                     }
                     break;
@@ -269,9 +269,9 @@ namespace Tidewater
                 // A wall does not end the hunt: the animal slides along it at angles off
                 // dead ahead until it finds channel water again.
                 if (Channel.InChannel(next) || State == St.Den || !Channel.InChannel(Pos)) Pos = next;
-                else foreach (float gu in Slide)
+                else foreach (float angle in Slide)
                 {
-                    Vector3 alt = Pos + Quaternion.Euler(0f, gu, 0f) * f * step;
+                    Vector3 alt = Pos + Quaternion.Euler(0f, angle, 0f) * f * step;
                     if (Channel.InChannel(alt)) { Pos = alt; break; }
                 }
             }
@@ -281,7 +281,7 @@ namespace Tidewater
             float y;
             if (float.IsNaN(s) || float.IsNaN(bed)) y = Pos.y;
             else if (State == St.Den && !Channel.InWindow()) y = bed + 0.5f;
-            else y = Mathf.Clamp(high ? s - 0.12f : s - PatrolSpeed, bed + 0.45f, Mathf.Max(bed + 0.45f, s - 0.1f));
+            else y = Mathf.Clamp(high ? s - 0.12f : s - 1.3f, bed + 0.45f, Mathf.Max(bed + 0.45f, s - 0.1f));
             // Rises faster while charging near the surface than when settling at cruise depth.
             Pos.y = Mathf.MoveTowards(Pos.y, y, dt * (high ? 2.6f : 1.2f));
         }
@@ -473,7 +473,7 @@ namespace Tidewater
             bool sheltered = State == St.Den && !Channel.InWindow();
             // Target wave speed per state: still in the den, 3.5 during a bite, 2.4 while
             // stalking, warning or retreating, and 1 on patrol.
-            float tail = sheltered ? 0f : State == St.Bite ? BiteReach : State == St.Warn || State == St.Stalk || State == St.Retreat ? 2.4f : 1f;
+            float tail = sheltered ? 0f : State == St.Bite ? 3.5f : State == St.Warn || State == St.Stalk || State == St.Retreat ? 2.4f : 1f;
             shownSpeed = Mathf.MoveTowards(shownSpeed, tail, dt * 2f);
             swimPhase += dt * (1.2f + 2.6f * shownSpeed);
             // Nose down into the den while it shelters, level otherwise.
@@ -569,15 +569,15 @@ namespace Tidewater
             var main = System.Linq.Enumerable.FirstOrDefault(all, t => t.entranceId == 0 && !t.isEntranceToBuilding);
             var exits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(all, t => t.entranceId != 0 && !t.isEntranceToBuilding));
             if (main == null || exits.Count == 0) return;
-            float ref0 = main.transform.position.y;
+            float mainY = main.transform.position.y;
             foreach (var e in exits)
             {
-                float down = e.transform.position.y - ref0;
+                float above = e.transform.position.y - mainY;
                 // More than 4 m above the main entrance gives id 3, from 8 m below to 4 m above
                 // gives id 1, and lower than that gives id 2. Two exits in the same band end up
                 // with the same id.
-                int id = down > 4f ? 3 : down > -8f ? 1 : 2;
-                Plugin.Log.LogInfo($"Pumping Works fire exit at {down:F1} m: id {e.entranceId} -> {id}");
+                int id = above > 4f ? 3 : above > -8f ? 1 : 2;
+                Plugin.Log.LogInfo($"Pumping Works fire exit at {above:F1} m: id {e.entranceId} -> {id}");
                 e.entranceId = id;
             }
             var clashes = exits.GroupBy(t => t.entranceId).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
