@@ -177,7 +177,7 @@ internal static class MenuHooks
         const float half = 390f;
         var marks = high
             ? new[] { high0 }
-            : new[] { high0 - half, high0 + half, high0 + 780f + half };
+            : new[] { high0 - half, high0 + half, high0 + Tide.PeriodMin + half };
         foreach (var m in marks)
         {
             // Marks run in ascending order, so the first one at least a minute ahead is the

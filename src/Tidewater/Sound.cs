@@ -206,9 +206,9 @@ internal class Sound : MonoBehaviour
             p.position = next;
         }
         // Without a valid tide day the surf sits midway between its quiet and loud levels.
-        var rising = day.Valid ? Mathf.InverseLerp(Tide.LowWater(day), Tide.HighWater(day), Tide.HeightNow()) : 0.5f;
+        var tideLevel = day.Valid ? Mathf.InverseLerp(Tide.LowWater(day), Tide.HighWater(day), Tide.HeightNow()) : 0.5f;
         // Outdoors the wash is well up, as the ocean is a sound to be outside with; at the ship it is a murmur.
-        var target = !haveShore || inside ? 0f : Mathf.Lerp(0.55f, 0.9f, rising) * (hangar ? 0.45f : 1f);
+        var target = !haveShore || inside ? 0f : Mathf.Lerp(0.55f, 0.9f, tideLevel) * (hangar ? 0.45f : 1f);
         // Volume eases at 0.5 per second, so a full swing from 0 to 0.9 takes about 1.8 seconds.
         SurfVolume = surf.volume = Mathf.MoveTowards(surf.volume, target, 0.5f * Time.deltaTime);
         if (TestNextGull >= 0f)
@@ -219,14 +219,14 @@ internal class Sound : MonoBehaviour
         if (Time.time < nextGull)
             return;
         // Less often as the water rises.
-        var gap = Mathf.Lerp(7f, 16f, rising);
+        var gap = Mathf.Lerp(7f, 16f, tideLevel);
         // The next call is scheduled before the checks below, so a skipped call still waits a full
         // gap; at low water the wait is 4.2 to 10.5 seconds.
         nextGull = Time.time + UnityEngine.Random.Range(gap * 0.6f, gap * 1.5f);
         var time = TimeOfDay.Instance;
         // Gulls call until 80% of the day has passed; with no clock they are always allowed.
-        var crossing = time == null || time.normalizedTimeOfDay < 0.8f;
-        if (inside || !crossing || !haveShore || Gulls.Length == 0)
+        var daytime = time == null || time.normalizedTimeOfDay < 0.8f;
+        if (inside || !daytime || !haveShore || Gulls.Length == 0)
             return;
         var horizontal = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(15f, 45f);
         gull.transform.position = shoreTarget + new Vector3(horizontal.x, UnityEngine.Random.Range(8f, 18f), horizontal.y);

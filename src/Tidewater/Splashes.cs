@@ -229,8 +229,7 @@ namespace Tidewater
                   Dredger.DredgerNoise.ItemSplash(new Vector3(p.x, sy, p.z), g.itemProperties.weight, g.isInFactory); }
 
                 // A floating item pops once on surfacing, then leaves an occasional ring while it bobs.
-                bool floats = Floaters.IsFloating(g.NetworkObjectId);
-                if (floats)
+                if (Floaters.IsFloating(g.NetworkObjectId))
                 {
                     // The pop fires when the item comes within 0.3 below the surface, and the
                     // first ring waits 0.9 s.

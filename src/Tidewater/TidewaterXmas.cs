@@ -103,14 +103,14 @@ namespace Tidewater
             GameObject root = new GameObject("XmasTidewater");
             // Lives in the moon scene, so unloading the moon removes it too.
             SceneManager.MoveGameObjectToScene(root, scene); // it lives on the moon
-            int lit = 0;
+            int placed = 0;
             foreach (string group in Groups)
             {
                 GameObject prefab = _bundle.LoadAsset<GameObject>("XmasT_" + group);
                 // A missing group is skipped, and the count covers only the groups placed.
                 if (prefab == null) { Plugin.Log.LogWarning("tidewater_xmas has no XmasT_" + group + "."); continue; }
                 UnityEngine.Object.Instantiate(prefab, root.transform, worldPositionStays: false).name = "Xmas_" + group;
-                lit++;
+                placed++;
             }
             GameObject snow = _bundle.LoadAsset<GameObject>("XmasT_Snowfall");
             // Instantiated even with snowfall off. XmasSnow turns emission on and off.
@@ -120,7 +120,7 @@ namespace Tidewater
             foreach (MeshRenderer r in root.GetComponentsInChildren<MeshRenderer>(true))
                 if (r.gameObject.name.StartsWith("Bulb.") && driver.AddBulb(r)) bulbs++;
             _root = root;
-            Plugin.Log.LogInfo("Tidewater Christmas decorations up: " + lit + " groups, " + bulbs + " warm bulbs, snowfall " + (Plugin.Snowfall.Value ? "on" : "off") + ".");
+            Plugin.Log.LogInfo("Tidewater Christmas decorations up: " + placed + " groups, " + bulbs + " warm bulbs, snowfall " + (Plugin.Snowfall.Value ? "on" : "off") + ".");
         }
     }
 
