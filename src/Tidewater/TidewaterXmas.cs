@@ -145,7 +145,7 @@ namespace Tidewater
             float[] hue = XmasRules.Warm[XmasRules.BulbColour(r.gameObject.name)];
             // A period of 2.5 to 6 s, matching PeriodMin and PeriodMax. Period 4 gives W = 2π/4 ≈
             // 1.57 rad/s.
-            float period = 2.5f + (float)_r.NextDouble() * 3.5f; // a few seconds apiece, never in step
+            float period = XmasRules.PeriodMin + (float)_r.NextDouble() * (XmasRules.PeriodMax - XmasRules.PeriodMin); // a few seconds apiece, never in step
             // The palette is given in gamma space, and the emissive colour is set in linear.
             _bulbs.Add(new Bulb { R = r, Sub = sub, C = new Color(hue[0], hue[1], hue[2]).linear, W = 2f * Mathf.PI / period, P = (float)_r.NextDouble() * 6.2832f });
             return true;

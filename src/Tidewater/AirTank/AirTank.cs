@@ -24,7 +24,7 @@ internal static partial class TankAir
 internal partial class TankLocal : MonoBehaviour
 {
     private const float SyncEvery = 2f;
-    private const float LowSeconds = 20f;
+    internal const float LowSeconds = 20f;
     private const float GaugeLinger = 3f;
 
     private float lastSynced = -1f;

@@ -34,7 +34,7 @@ namespace Tidewater.AirTank
             float z = Mathf.Lerp(Sweep / 2f, -Sweep / 2f, Mathf.Clamp01(air));
             _needle.localRotation = Quaternion.Euler(0f, 0f, z);
             _text.text = refilling ? ((int)Mathf.Ceil(seconds)) + " s  +" : ((int)Mathf.Ceil(seconds)) + " s";
-            bool low = seconds <= 20f;
+            bool low = seconds <= TankLocal.LowSeconds;
             // At 20 s or less the text blinks red, on for 0.5 s of every 0.8 s, and it stays solid
             // red at 0 s.
             _text.color = low && (Time.time % 0.8f < 0.5f || seconds <= 0f)
@@ -144,7 +144,7 @@ namespace Tidewater.AirTank
             // The red band covers the last 20 s of the tank. Example: with 120 s of air it spans
             // the first 1/6 of the sweep from empty. The band is baked when the texture is built,
             // so a later change to the config does not move it.
-            float warnFrac = 20f / Mathf.Max(1f, Plugin.TankSeconds.Value);
+            float warnFrac = TankLocal.LowSeconds / Mathf.Max(1f, Plugin.TankSeconds.Value);
             var px = new Color32[Tex * Tex];
             for (int y = 0; y < Tex; y++)
                 for (int x = 0; x < Tex; x++)
