@@ -231,7 +231,7 @@ internal static class Floaters
                 // The pull grows closer in. At d = 20 with offshore -1, its weight is 0.6 + 1.6 ×
                 // 0.5 = 1.4. Beyond 40 m, only a weak sideways x nudge of 0.35 remains.
                 if (d > 0.5f)
-                    dir += d < 40f ? toward / d * (-offshore) * (0.6f + 1.6f * (1f - d / 40f))
+                    dir += d < DriftPile.CatchRadius ? toward / d * (-offshore) * (0.6f + 1.6f * (1f - d / DriftPile.CatchRadius))
                                    : new Vector3(Mathf.Sign(toward.x), 0, 0) * (-offshore) * 0.35f;
             }
             // A threshold of 0.04 corresponds to a combined current magnitude under 0.2, which is
